@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BotTango.API;
+using CalveVan;
+using JalveVio.Bottango;
+using JalveVio.Bottango.UI;
+using JalveVio.Core.Events;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The scene as the start builds it, with every event sent recorded; frames run on real time.
+/// </summary>
+public sealed class TestStudio : IDisposable, IEventResponder
+{
+	public readonly List<BaseEvent> events = new List<BaseEvent>();
+	public SerialCommsManager comms => SerialCommsManager.Instance;
+
+	public TestStudio()
+	{
+		EngineHost.UnloadScene();
+		GameObject managers = new GameObject("Managers");
+		managers.AddComponent<EventsManager>();
+		managers.AddComponent<LogManager>();
+		managers.AddComponent<ProjectDefaults>();
+		managers.AddComponent<APIManager>();
+		managers.AddComponent<AnimationManager>();
+		managers.AddComponent<StudioSelectionManager>();
+		managers.AddComponent<PartDepot>();
+		EventsManager.Instance.RegisterResponder(this, true);
+		new GameObject("Serial Comms").AddComponent<SerialCommsManager>();
+		new GameObject("Control Schemes").AddComponent<ControlSchemeManager>();
+		EngineHost.RunFrame(0);
+	}
+
+	public void HandleEvent(BaseEvent baseEvent)
+	{
+		events.Add(baseEvent);
+	}
+
+	public SerialControllerMetaData Meta(SerialController controller) => comms.GetMetaDataForController(controller);
+
+	/// <summary>Runs frames on real time until the condition holds; false when the time ran out.</summary>
+	public bool RunUntil(Func<bool> condition, double seconds = 15)
+	{
+		Stopwatch clock = Stopwatch.StartNew();
+		double last = 0;
+		while (clock.Elapsed.TotalSeconds < seconds)
+		{
+			double now = clock.Elapsed.TotalSeconds;
+			EngineHost.RunFrame((float)(now - last));
+			last = now;
+			if (condition())
+				return true;
+			Thread.Sleep(10);
+		}
+		return false;
+	}
+
+	public void RunFor(double seconds) => RunUntil(() => false, seconds);
+
+	public bool WaitForStatus(SerialController controller, SerialControllerStatus status, double seconds = 15)
+	{
+		return RunUntil(() => Meta(controller).Status == status, seconds);
+	}
+
+	public void Dispose()
+	{
+		EngineHost.UnloadScene();
+	}
+}
+
+/// <summary>
+/// The board stand-in run through its script, on a pty (/dev/tty.usbserial-NAME) or connected to a
+/// networked driver; what it received is collected from its log.
+/// </summary>
+public sealed class TestBoard : IDisposable
+{
+	private static int count;
+	public readonly string name;
+	public readonly string port;
+	private readonly Process process;
+	private readonly List<string> log = new List<string>();
+
+	public static string RepoRoot()
+	{
+		string dir = AppContext.BaseDirectory;
+		while (!File.Exists(Path.Combine(dir, "JalveVio.slnx")))
+			dir = Path.GetDirectoryName(dir);
+		return dir;
+	}
+
+	private TestBoard(string mode, string target, string[] options)
+	{
+		name = target;
+		port = "/dev/tty.usbserial-" + target;
+		ProcessStartInfo start = new ProcessStartInfo(Path.Combine(RepoRoot(), "stubs/Board/board.sh"));
+		start.ArgumentList.Add(mode);
+		start.ArgumentList.Add(target);
+		foreach (string option in options)
+			start.ArgumentList.Add(option);
+		start.RedirectStandardError = true;
+		process = Process.Start(start);
+		process.ErrorDataReceived += (sender, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+		process.BeginErrorReadLine();
+	}
+
+	/// <summary>A board on a new pty; returns once the port is listed.</summary>
+	public static TestBoard OnPty(params string[] options)
+	{
+		TestBoard board = new TestBoard("usb", "test" + Environment.ProcessId + "x" + Interlocked.Increment(ref count), options);
+		for (int i = 0; i < 200 && !File.Exists(board.port); i++)
+			Thread.Sleep(25);
+		return board;
+	}
+
+	public static TestBoard OnNetwork(int port, params string[] options)
+	{
+		return new TestBoard("net", port.ToString(), options);
+	}
+
+	/// <summary>Lines the board received, without their checksums.</summary>
+	public List<string> Received(string prefix = "")
+	{
+		lock (log)
+			return log.Where(l => l.StartsWith("board received: " + prefix))
+				.Select(l => l.Substring("board received: ".Length))
+				.Select(l => l.Substring(0, l.LastIndexOf(",h", StringComparison.Ordinal))).ToList();
+	}
+
+	public List<string> Log()
+	{
+		lock (log)
+			return log.ToList();
+	}
+
+	/// <summary>Makes the board send a line of its own, as its user would.</summary>
+	public void SendLine(string line)
+	{
+		File.AppendAllText("/tmp/board-" + name + ".control", line + "\n");
+	}
+
+	public void Dispose()
+	{
+		// socat removes its pty link only when it is asked to stop, not when killed outright.
+		Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+		if (!process.WaitForExit(5000))
+			process.Kill(true);
+		for (int i = 0; i < 100 && File.Exists(port); i++)
+			Thread.Sleep(20);
+	}
+}
