@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.IO.Ports;
 using System.Text;
 using System.Threading;
@@ -47,10 +49,19 @@ namespace CalveVan {
 
     public string PortName => port.PortName;
     public bool IsOpen => port.IsOpen;
-    public bool Blocked => false;
+    /// <summary>Nothing new is sent once the port has closed under the loop (the device vanished).</summary>
+    public bool Blocked => !port.IsOpen;
 
+    /// <summary>
+    /// A port without modem control lines (a pty) has no DTR to set; that is logged, not fatal.
+    /// </summary>
     public void SetDTR(bool enabled) {
-      port.DtrEnable = enabled;
+      try {
+        port.DtrEnable = enabled;
+      }
+      catch (IOException e) {
+        Utils.Log("No DTR line on " + port.PortName + ": " + e.Message);
+      }
     }
 
     public bool SendCommand(IExecutableCommand command) {
@@ -63,9 +74,17 @@ namespace CalveVan {
       SendCommand(stopCommand);
     }
 
+    /// <summary>
+    /// A port that vanished reads as silent; the driver manager sees it gone from the port list and
+    /// stops the driver with NoPort.
+    /// </summary>
     public object Read() {
-      if (port.BytesToRead > 0) {
-        incoming.Append(port.ReadExisting());
+      try {
+        if (port.BytesToRead > 0) {
+          incoming.Append(port.ReadExisting());
+        }
+      }
+      catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) {
       }
       string line = incoming.TakeLine();
       if (line == null) {

@@ -156,3 +156,61 @@ public sealed class TestBoard : IDisposable
 			Thread.Sleep(20);
 	}
 }
+
+/// <summary>
+/// A pty pair: the studio opens /dev/tty.usbserial-NAME, the test plays the board on the far end
+/// line by line, for the cases the board stand-in does not take.
+/// </summary>
+public sealed class ScriptedPort : IDisposable
+{
+	private static int count;
+	public readonly string port;
+	private readonly string far;
+	private readonly Process socat;
+	private readonly FileStream stream;
+	private readonly List<string> received = new List<string>();
+
+	public ScriptedPort()
+	{
+		string name = "script" + Environment.ProcessId + "x" + Interlocked.Increment(ref count);
+		port = "/dev/tty.usbserial-" + name;
+		far = "/tmp/" + name;
+		socat = Process.Start("socat", "PTY,link=" + port + ",raw,echo=0 PTY,link=" + far + ",raw,echo=0");
+		for (int i = 0; i < 200 && !(File.Exists(port) && File.Exists(far)); i++)
+			Thread.Sleep(25);
+		stream = new FileStream(far, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1, false);
+		Thread reader = new Thread(() =>
+		{
+			StreamReader lines = new StreamReader(stream);
+			try
+			{
+				string line;
+				while ((line = lines.ReadLine()) != null)
+					lock (received) received.Add(line.Substring(0, line.LastIndexOf(",h", StringComparison.Ordinal)));
+			}
+			catch (IOException) { }
+		});
+		reader.IsBackground = true;
+		reader.Start();
+	}
+
+	/// <summary>Lines the studio sent, without their checksums.</summary>
+	public List<string> Received()
+	{
+		lock (received) return received.ToList();
+	}
+
+	public void Send(string line)
+	{
+		byte[] bytes = System.Text.Encoding.UTF8.GetBytes(line + "\n");
+		stream.Write(bytes, 0, bytes.Length);
+		stream.Flush();
+	}
+
+	public void Dispose()
+	{
+		Process.Start("kill", "-TERM " + socat.Id).WaitForExit();
+		socat.WaitForExit(5000);
+		stream.Dispose();
+	}
+}
