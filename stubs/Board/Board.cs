@@ -64,7 +64,10 @@ public class Board
 		switch (fields[0])
 		{
 			case "hRQ":
+				// A handshake starts a new session: the studio registers everything again.
 				modulesToSend = null;
+				effectors.Clear();
+				registeredPeers.Clear();
 				send("btngoHSK," + version + "," + fields[1]);
 				send("OK");
 				break;
