@@ -79,6 +79,7 @@ public class SerialControllerCommunicationSwitcherUtil
 						// The flag is set before the command is queued, so the pass that runs
 						// after the config switch finishes the move to USB.
 						metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.switchControllerToUSBSerialOnConfigSwitchComplete = true;
+						metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.switchMetadataToUSBSerialOnReboot = true;
 					}
 					CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
 					// Relay state token 0 is used here to leave relay mode. Bridge uses 1 and peer

@@ -262,12 +262,12 @@ namespace CalveVan {
 		//peer controllers
 		public void RegisterPeerRelayController(SerialController controller) {
 			if (!_peerControllers.Contains(controller)) {
-				_peerControllers.Add (controller);
+				_peerControllers = new List<SerialController> (_peerControllers) { controller };
 			}
 		}
 		public void DeregisterPeerRelayController(SerialController controller) {
 			if (_peerControllers.Contains(controller)) {
-				_peerControllers.Remove (controller);
+				_peerControllers = _peerControllers.Where (peer => peer != controller).ToList ();
 			}
 		}
 

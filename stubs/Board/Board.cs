@@ -156,7 +156,6 @@ public class Board
 		}
 		int id = nextRelayId++;
 		registeredPeers[id] = peer;
-		peer.send = reply => send("uR," + id + "," + reply);
 		send("RLY_ID," + id);
 	}
 
@@ -168,18 +167,16 @@ public class Board
 			send("errNoRelay," + id);
 			return;
 		}
+		// The peer answers through this bridge, each reply wrapped with its relay id.
+		peer.send = reply => send("uR," + id + "," + reply);
 		peer.Receive(innerLine);
 	}
 
 	/// <summary>
-	/// Sends a line its user chose. A bridge that reports a lost peer forgets that peer.
+	/// Sends a line its user chose. A lost peer stays registered until the studio removes it.
 	/// </summary>
 	public void SendUserLine(string line)
 	{
-		int id;
-		string[] fields = line.Split(',');
-		if (fields[0] == "LOST_PEER" && fields.Length > 1 && int.TryParse(fields[1], out id))
-			registeredPeers.Remove(id);
 		send(line);
 	}
 }

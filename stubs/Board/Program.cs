@@ -1,6 +1,7 @@
 // Stand-in for a driver board: runs one Board on standard input and output (socat links them to a
 // pty or a TCP connection). Lines written to the --control file are sent to the studio as they are.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -8,10 +9,47 @@ public static class Program
 {
 	private static readonly object output = new object();
 
+	/// <summary>
+	/// Puts a peer board on its own pty too (/dev/tty.usbserial-NAME), through a socat child: a
+	/// peer is also a board with a USB port.
+	/// </summary>
+	private static void OpenUsb(Board board, string name)
+	{
+		ProcessStartInfo start = new ProcessStartInfo("socat", "PTY,link=/dev/tty.usbserial-" + name + ",raw,echo=0 STDIO");
+		start.RedirectStandardInput = true;
+		start.RedirectStandardOutput = true;
+		Process socat = Process.Start(start);
+		// Asked to stop, not killed, so that socat removes its pty link.
+		AppDomain.CurrentDomain.ProcessExit += (sender, e) => Process.Start("kill", "-TERM " + socat.Id).WaitForExit();
+		Action<string> usb = line =>
+		{
+			Console.Error.WriteLine("board " + board.mac + " sent on usb: " + line);
+			socat.StandardInput.Write(line + "\n");
+			socat.StandardInput.Flush();
+		};
+		board.send = usb;
+		Thread reader = new Thread(() =>
+		{
+			string line;
+			while ((line = socat.StandardOutput.ReadLine()) != null)
+			{
+				lock (output)
+				{
+					board.send = usb;
+					board.Receive(line);
+				}
+			}
+		});
+		reader.IsBackground = true;
+		reader.Start();
+		lock (output) board.send("BOOT");
+	}
+
 	private static void Configure(Board board, string key, string value)
 	{
 		switch (key)
 		{
+			case "usb": OpenUsb(board, value); break;
 			case "version": board.version = value; break;
 			case "mac": board.mac = value; break;
 			case "uid": board.uid = value; break;
@@ -38,12 +76,12 @@ public static class Program
 			{
 				// --peer "mac=...;uid=...;relay=2": a peer board reached through this one.
 				Board peer = new Board();
+				peer.log = line => Console.Error.WriteLine("board " + peer.mac + " " + line);
 				foreach (string setting in args[i + 1].Split(';'))
 				{
 					string[] pair = setting.Split('=');
 					Configure(peer, pair[0], pair[1]);
 				}
-				peer.log = line => Console.Error.WriteLine("peer " + peer.mac + " " + line);
 				board.peers.Add(peer);
 			}
 			else

@@ -72,6 +72,7 @@ public sealed class TestStudio : IDisposable, IEventResponder
 
 	public void Dispose()
 	{
+		comms.Clear();
 		EngineHost.UnloadScene();
 	}
 }
@@ -87,6 +88,7 @@ public sealed class TestBoard : IDisposable
 	public readonly string port;
 	private readonly Process process;
 	private readonly List<string> log = new List<string>();
+	private readonly List<string> peerPorts;
 
 	public static string RepoRoot()
 	{
@@ -100,6 +102,7 @@ public sealed class TestBoard : IDisposable
 	{
 		name = target;
 		port = "/dev/tty.usbserial-" + target;
+		peerPorts = options.SelectMany(o => o.Split(';')).Where(o => o.StartsWith("usb=")).Select(o => "/dev/tty.usbserial-" + o.Substring(4)).ToList();
 		ProcessStartInfo start = new ProcessStartInfo(Path.Combine(RepoRoot(), "stubs/Board/board.sh"));
 		start.ArgumentList.Add(mode);
 		start.ArgumentList.Add(target);
@@ -111,10 +114,14 @@ public sealed class TestBoard : IDisposable
 		process.BeginErrorReadLine();
 	}
 
+	public static string NewName() => "test" + Environment.ProcessId + "x" + Interlocked.Increment(ref count);
+
 	/// <summary>A board on a new pty; returns once the port is listed.</summary>
-	public static TestBoard OnPty(params string[] options)
+	public static TestBoard OnPty(params string[] options) => OnPtyNamed(NewName(), options);
+
+	public static TestBoard OnPtyNamed(string name, params string[] options)
 	{
-		TestBoard board = new TestBoard("usb", "test" + Environment.ProcessId + "x" + Interlocked.Increment(ref count), options);
+		TestBoard board = new TestBoard("usb", name, options);
 		for (int i = 0; i < 200 && !File.Exists(board.port); i++)
 			Thread.Sleep(25);
 		return board;
@@ -125,12 +132,13 @@ public sealed class TestBoard : IDisposable
 		return new TestBoard("net", port.ToString(), options);
 	}
 
-	/// <summary>Lines the board received, without their checksums.</summary>
-	public List<string> Received(string prefix = "")
+	/// <summary>Lines the board (or its peer with that MAC) received, without their checksums.</summary>
+	public List<string> Received(string prefix = "", string peerMac = null)
 	{
+		string marker = peerMac == null ? "board received: " : "board " + peerMac + " received: ";
 		lock (log)
-			return log.Where(l => l.StartsWith("board received: " + prefix))
-				.Select(l => l.Substring("board received: ".Length))
+			return log.Where(l => l.StartsWith(marker + prefix))
+				.Select(l => l.Substring(marker.Length))
 				.Select(l => l.Substring(0, l.LastIndexOf(",h", StringComparison.Ordinal))).ToList();
 	}
 
@@ -152,8 +160,13 @@ public sealed class TestBoard : IDisposable
 		Process.Start("kill", "-TERM " + process.Id).WaitForExit();
 		if (!process.WaitForExit(5000))
 			process.Kill(true);
-		for (int i = 0; i < 100 && File.Exists(port); i++)
-			Thread.Sleep(20);
+		foreach (string link in peerPorts.Prepend(port))
+		{
+			for (int i = 0; i < 100 && File.Exists(link); i++)
+				Thread.Sleep(20);
+			if (File.Exists(link))
+				Process.Start("pkill", "-TERM -f link=" + link + ",").WaitForExit();
+		}
 	}
 }
 

@@ -1,0 +1,82 @@
+using System.Linq;
+using CalveVan;
+using JalveVio.Bottango.UI;
+using JalveVio.Core.Events;
+using Xunit;
+
+public class RelayTests
+{
+	private const string BridgeMac = "AAAAAAAAAAA1";
+	private const string PeerMac = "BBBBBBBBBBB2";
+
+	private static SerialController Driver(TestStudio studio, SerialController driver, string port)
+	{
+		USBPortConnectionMetaData usb = studio.Meta(driver).communicationTypeMetaData.portConnectionMetaData;
+		usb.portStrategy = USBPortConnectionMetaData.PortStrategy.Select;
+		usb.SearchExactPath = port;
+		return driver;
+	}
+
+	/// <summary>Two boards on USB; the first is made a bridge and the second its peer, through the switcher.</summary>
+	private static (SerialController bridge, SerialController peer) SetUpRelay(TestStudio studio, TestBoard board, string peerPort)
+	{
+		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
+		SerialController bridge = Driver(studio, studio.comms.GetDefaultController(), board.port);
+		SerialController peer = Driver(studio, studio.comms.CreateController("Peer"), peerPort);
+		Assert.True(studio.WaitForStatus(bridge, SerialControllerStatus.Connected));
+		Assert.True(studio.WaitForStatus(peer, SerialControllerStatus.Connected));
+		Assert.True(studio.RunUntil(() => studio.Meta(peer).communicationTypeMetaData.sharedSerialAPIMetadata.relayType == SharedCalveVanAPIMetaData.RelayType.Disabled));
+
+		SerialControllerCommunicationSwitcherUtil switcher = new SerialControllerCommunicationSwitcherUtil(null);
+		switcher.SetBridge(bridge);
+		Assert.True(studio.RunUntil(() => studio.Meta(bridge).IsRelayBridge() && studio.Meta(bridge).Status == SerialControllerStatus.Connected));
+		switcher.BeginSetPeer(peer);
+		switcher.FinalizeSetPeer(peer, bridge);
+		Assert.True(studio.RunUntil(() => peer.Port.StartsWith("Relay via") && studio.Meta(peer).Status == SerialControllerStatus.Connected, 20));
+		return (bridge, peer);
+	}
+
+	[Fact]
+	public void PeerConnectsThroughItsBridgeAndItsEffectorsReachItsBoard()
+	{
+		string peerName = TestBoard.NewName();
+		using TestBoard board = TestBoard.OnPty("--relay", "0", "--mac", BridgeMac, "--peer", "mac=" + PeerMac + ";relay=0;usb=" + peerName);
+		using TestStudio studio = new TestStudio();
+		(SerialController bridge, SerialController peer) = SetUpRelay(studio, board, "/dev/tty.usbserial-" + peerName);
+
+		Assert.True(studio.RunUntil(() => board.Received("pRLY").Count > 0));
+		Assert.Equal(new[] { "sCFG,RLY,1" }, board.Received("sCFG"));
+		Assert.Contains("sCFG,RLY,2," + BridgeMac, board.Received("sCFG", PeerMac));
+		Assert.Equal(new[] { "rRLY," + PeerMac }, board.Received("rRLY"));
+		Assert.StartsWith("pRLY,1,hRQ", board.Received("pRLY")[0]);
+		Assert.Same(bridge, studio.Meta(peer).GetBridgeController());
+		Assert.Equal(new[] { peer }, studio.Meta(bridge).GetPeerControllers());
+
+		Motor motor = new Motor("Peer servo", new PinServoHardwareConfiguration(5, 1000, 2000, 3000, () => 1500));
+		motor.RegisterWithSerialController(peer);
+		Assert.True(studio.RunUntil(() => board.Received("rSVP", PeerMac).Count == 1));
+		Assert.Empty(board.Received("rSVP"));
+		Assert.Contains(board.Received("pRLY"), line => line.StartsWith("pRLY,1,rSVP,5"));
+	}
+
+	[Fact]
+	public void LostPeerIsStoppedAndAPeerGoesBackToUSB()
+	{
+		string peerName = TestBoard.NewName();
+		using TestBoard board = TestBoard.OnPty("--relay", "0", "--mac", BridgeMac, "--peer", "mac=" + PeerMac + ";relay=0;usb=" + peerName);
+		using TestStudio studio = new TestStudio();
+		(SerialController bridge, SerialController peer) = SetUpRelay(studio, board, "/dev/tty.usbserial-" + peerName);
+
+		int before = studio.events.Count;
+		board.SendLine("LOST_PEER,1");
+		Assert.True(studio.RunUntil(() => studio.events.Skip(before).OfType<UIEvent_ControllerStatusChanged>()
+			.SkipWhile(e => e.controller != peer || e.status != SerialControllerStatus.ControllerNotLive)
+			.Any(e => e.controller == peer && e.status == SerialControllerStatus.Connected)));
+
+		new SerialControllerCommunicationSwitcherUtil(null).SetUSB(peer);
+		Assert.True(studio.RunUntil(() => board.Received("sCFG", PeerMac).Contains("sCFG,RLY,0")));
+		Assert.True(studio.RunUntil(() => studio.Meta(peer).communicationType == SerialCommunicationType.Serial && studio.Meta(peer).Status == SerialControllerStatus.Connected, 20));
+		Assert.Equal("/dev/tty.usbserial-" + peerName, studio.Meta(peer).LastSuccessfulPort);
+		Assert.Empty(studio.Meta(bridge).GetPeerControllers());
+	}
+}
