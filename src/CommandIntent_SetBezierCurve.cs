@@ -23,6 +23,12 @@ public class CommandIntent_SetBezierCurve : AbstractConfirmedCommandIntent
 		this.onSent = onSent;
 	}
 
+	/// <summary>A curve's sample for a link that takes positions, not curves: the command and its values.</summary>
+	public CommandIntent_SetBezierCurve(Action onSent, string command, params object[] parameters) : base(NAME, command, parameters)
+	{
+		this.onSent = onSent;
+	}
+
 	public void SetSyncTimeWrappers(SerialController.SyncTimeWrapper wrapper)
 	{
 		syncTimeWrapper = wrapper;

@@ -72,3 +72,27 @@ namespace CalveVan {
     public override string Body => MULTI_CURVE + "," + string.Join(";", commands.OfType<ExecutableCommand_CalveVanAPI>().Select(c => c.Body));
   }
 }
+
+namespace CalveVan {
+
+  /// <summary>
+  /// A command for a Dynamixel link that also carries the motor's configuration, which the link
+  /// needs to reach the motor (protocol, control table).
+  /// </summary>
+  public class ExecutableCommand_Dynamixel : ExecutableCommand_CalveVanAPI {
+    public readonly DynamixelHardwareConfiguration configuration;
+
+    public ExecutableCommand_Dynamixel(ExecutableCommand_CalveVanAPI command, DynamixelHardwareConfiguration configuration)
+      : base(command.name, command.OriginatingIntent, command.command, command.parameters) {
+      this.configuration = configuration;
+    }
+  }
+
+  /// <summary>
+  /// Several Dynamixel motors' goal positions, written in one sync write by the Dynamixel link.
+  /// </summary>
+  public class ExecutableCommand_DynamixelSyncWrapper : ExecutableCommand_CalveVanAPISyncWrapper {
+    public ExecutableCommand_DynamixelSyncWrapper(string name, CommandIntent_SyncronizedCurveCommandWrapper intent) : base(name, intent) {
+    }
+  }
+}

@@ -127,6 +127,15 @@ public sealed class TestBoard : IDisposable
 		return board;
 	}
 
+	/// <summary>The Dynamixel motor bus stand-in on a new pty.</summary>
+	public static TestBoard DynamixelBus(params string[] options)
+	{
+		TestBoard bus = new TestBoard("dynamixel", NewName(), options);
+		for (int i = 0; i < 200 && !File.Exists(bus.port); i++)
+			Thread.Sleep(25);
+		return bus;
+	}
+
 	public static TestBoard OnNetwork(int port, params string[] options)
 	{
 		return new TestBoard("net", port.ToString(), options);
