@@ -161,6 +161,37 @@ public class ConnectionRulesTests
 	}
 
 	[Fact]
+	public void RequestLinesReachTheRequestHandler()
+	{
+		using TestBoard board = TestBoard.OnPty();
+		using TestStudio studio = new TestStudio();
+		SerialController driver = SelectDriver(studio, board.port);
+		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.Connected));
+
+		board.SendLine("reqStop");
+		Assert.True(studio.RunUntil(() => board.Received("xCRV").Count == 1));
+		Assert.Equal(SerialControllerStatus.Connected, studio.Meta(driver).Status);
+	}
+
+	[Fact]
+	public void ADeletedDriverCanBeRestoredAtItsPlace()
+	{
+		using TestStudio studio = new TestStudio();
+		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
+		studio.comms.SetLive(false);
+		SerialController first = studio.comms.GetDefaultController();
+		SerialControllerMetaData metaData = studio.Meta(first);
+		studio.comms.CreateController("Second");
+
+		studio.comms.DeleteController(first, false, true);
+		Assert.Single(studio.events.OfType<UIEvent_ControllerDestroyed>());
+		Assert.Null(studio.comms.GetControllerForMetadata(metaData));
+		studio.comms.RestoreController(first, metaData, 0);
+		Assert.Same(first, studio.comms.GetDefaultController());
+		Assert.Same(metaData, studio.Meta(first));
+	}
+
+	[Fact]
 	public void ErrorLineShowsItsModalTextAndDisablesTheDriver()
 	{
 		using TestBoard board = TestBoard.OnPty();

@@ -79,4 +79,51 @@ public class RelayTests
 		Assert.Equal("/dev/tty.usbserial-" + peerName, studio.Meta(peer).LastSuccessfulPort);
 		Assert.Empty(studio.Meta(bridge).GetPeerControllers());
 	}
+
+	[Theory]
+	[InlineData(BridgeMac, SerialControllerStatus.Connected)]
+	[InlineData("CCCCCCCCCCC3", SerialControllerStatus.UnmatchedPeerState)]
+	public void APeerFoundOnUSBIsAdoptedByTheBridgeWithItsMac(string peersBridgeMac, SerialControllerStatus peerStatus)
+	{
+		string peerName = TestBoard.NewName();
+		using TestBoard board = TestBoard.OnPty("--relay", "1", "--mac", BridgeMac, "--peer", "mac=" + PeerMac + ";relay=2;bridge-mac=" + peersBridgeMac + ";usb=" + peerName);
+		using TestStudio studio = new TestStudio();
+		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
+		SerialController bridge = Driver(studio, studio.comms.GetDefaultController(), board.port);
+		Assert.True(studio.RunUntil(() => studio.Meta(bridge).IsRelayBridge()));
+		SerialController peer = Driver(studio, studio.comms.CreateController("Peer"), "/dev/tty.usbserial-" + peerName);
+
+		Assert.True(studio.RunUntil(() => studio.Meta(peer).Status == peerStatus && (peerStatus != SerialControllerStatus.Connected || peer.Port.StartsWith("Relay via")), 20));
+		Assert.Equal(peerStatus == SerialControllerStatus.Connected, studio.Meta(peer).IsRelayPeer());
+	}
+
+	[Fact]
+	public void APeerIsHeldBackUntilItsBridgeCanCarryIt()
+	{
+		using TestStudio studio = new TestStudio();
+		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
+		SerialController bridge = studio.comms.GetDefaultController();
+		SerialController peer = studio.comms.CreateController("Peer");
+		studio.Meta(bridge).Paused = true;
+		studio.Meta(peer).SetCommunicationType(SerialCommunicationType.Relay, false, new System.Collections.Generic.List<IHardwareEffector>());
+		SharedCalveVanAPIMetaData bridgeShared = studio.Meta(bridge).communicationTypeMetaData.sharedSerialAPIMetadata;
+
+		void Expect(SerialControllerStatus status)
+		{
+			for (int i = 0; i < 6; i++)
+				UnityEngine.EngineHost.RunFrame(0.1f);
+			Assert.Equal(status, studio.Meta(peer).Status);
+		}
+
+		Expect(SerialControllerStatus.NoBridgeInProject);
+		bridgeShared.relayType = SharedCalveVanAPIMetaData.RelayType.Bridge;
+		Expect(SerialControllerStatus.NoBridge);
+		(studio.Meta(peer).communicationTypeMetaData as SerialCommunicationType_RelayPeer_MetaData).associatedBridgeControllerMetadata = studio.Meta(bridge);
+		Expect(SerialControllerStatus.BridgeNotConnected);
+		bridgeShared.listenState = SharedCalveVanAPIMetaData.ListenState.Toggleable_Exported;
+		Expect(SerialControllerStatus.BridgeNotAcceptingCommands);
+		studio.Meta(bridge).DriverVersionGood = false;
+		Expect(SerialControllerStatus.BridgeBadVersion);
+		Assert.False(peer.IsLive);
+	}
 }
