@@ -30,6 +30,21 @@ public static class Program
 		}
 	}
 
+	/// <summary>The scene's objects: the managers the scripts reach through Instance, then the comms and control scheme managers.</summary>
+	public static void BuildScene()
+	{
+		GameObject managers = new GameObject("Managers");
+		managers.AddComponent<EventsManager>();
+		managers.AddComponent<LogManager>();
+		managers.AddComponent<ProjectDefaults>();
+		managers.AddComponent<APIManager>();
+		managers.AddComponent<AnimationManager>();
+		managers.AddComponent<StudioSelectionManager>();
+		managers.AddComponent<PartDepot>();
+		new GameObject("Serial Comms").AddComponent<SerialCommsManager>();
+		new GameObject("Control Schemes").AddComponent<ControlSchemeManager>();
+	}
+
 	public static int Main(string[] args)
 	{
 		double seconds = double.MaxValue;
@@ -40,18 +55,8 @@ public static class Program
 		bool stop = false;
 		Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop = true; };
 
-		GameObject managers = new GameObject("Managers");
-		managers.AddComponent<EventsManager>();
-		managers.AddComponent<LogManager>();
-		managers.AddComponent<ProjectDefaults>();
-		managers.AddComponent<APIManager>();
-		managers.AddComponent<AnimationManager>();
-		managers.AddComponent<StudioSelectionManager>();
-		managers.AddComponent<PartDepot>();
+		BuildScene();
 		EventsManager.Instance.RegisterResponder(new ConsoleUI(), true);
-		new GameObject("Serial Comms").AddComponent<SerialCommsManager>();
-		new GameObject("Control Schemes").AddComponent<ControlSchemeManager>();
-
 		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
 
 		Stopwatch clock = Stopwatch.StartNew();

@@ -101,10 +101,7 @@ public class AnimationTests
 		using TestBoard board = TestBoard.OnPty();
 		using TestStudio studio = new TestStudio();
 		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
-		SerialController driver = studio.comms.GetDefaultController();
-		USBPortConnectionMetaData usb = studio.Meta(driver).communicationTypeMetaData.portConnectionMetaData;
-		usb.portStrategy = USBPortConnectionMetaData.PortStrategy.Select;
-		usb.SearchExactPath = board.port;
+		SerialController driver = studio.UseExactPort(studio.comms.GetDefaultController(), board.port);
 		Motor motor = new Motor("A", new PinServoHardwareConfiguration(3, 1000, 2000, 3000, () => 1500));
 		motor.RegisterWithSerialController(driver);
 		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.Connected));

@@ -31,11 +31,7 @@ public class ConnectionRulesTests
 	private static SerialController SelectDriver(TestStudio studio, string port)
 	{
 		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
-		SerialController driver = studio.comms.GetDefaultController();
-		USBPortConnectionMetaData usb = studio.Meta(driver).communicationTypeMetaData.portConnectionMetaData;
-		usb.portStrategy = USBPortConnectionMetaData.PortStrategy.Select;
-		usb.SearchExactPath = port;
-		return driver;
+		return studio.UseExactPort(studio.comms.GetDefaultController(), port);
 	}
 
 	[Fact]

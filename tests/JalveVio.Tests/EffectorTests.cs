@@ -12,10 +12,7 @@ public class EffectorTests
 	private static SerialController ConnectedDriver(TestStudio studio, TestBoard board)
 	{
 		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
-		SerialController driver = studio.comms.GetDefaultController();
-		USBPortConnectionMetaData usb = studio.Meta(driver).communicationTypeMetaData.portConnectionMetaData;
-		usb.portStrategy = USBPortConnectionMetaData.PortStrategy.Select;
-		usb.SearchExactPath = board.port;
+		SerialController driver = studio.UseExactPort(studio.comms.GetDefaultController(), board.port);
 		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.Connected));
 		Assert.True(studio.RunUntil(() => board.Received("tSYN").Count > 0));
 		return driver;

@@ -9,20 +9,12 @@ public class RelayTests
 	private const string BridgeMac = "AAAAAAAAAAA1";
 	private const string PeerMac = "BBBBBBBBBBB2";
 
-	private static SerialController Driver(TestStudio studio, SerialController driver, string port)
-	{
-		USBPortConnectionMetaData usb = studio.Meta(driver).communicationTypeMetaData.portConnectionMetaData;
-		usb.portStrategy = USBPortConnectionMetaData.PortStrategy.Select;
-		usb.SearchExactPath = port;
-		return driver;
-	}
-
 	/// <summary>Two boards on USB; the first is made a bridge and the second its peer, through the switcher.</summary>
 	private static (SerialController bridge, SerialController peer) SetUpRelay(TestStudio studio, TestBoard board, string peerPort)
 	{
 		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
-		SerialController bridge = Driver(studio, studio.comms.GetDefaultController(), board.port);
-		SerialController peer = Driver(studio, studio.comms.CreateController("Peer"), peerPort);
+		SerialController bridge = studio.UseExactPort(studio.comms.GetDefaultController(), board.port);
+		SerialController peer = studio.UseExactPort(studio.comms.CreateController("Peer"), peerPort);
 		Assert.True(studio.WaitForStatus(bridge, SerialControllerStatus.Connected));
 		Assert.True(studio.WaitForStatus(peer, SerialControllerStatus.Connected));
 		Assert.True(studio.RunUntil(() => studio.Meta(peer).communicationTypeMetaData.sharedSerialAPIMetadata.relayType == SharedCalveVanAPIMetaData.RelayType.Disabled));
@@ -89,9 +81,9 @@ public class RelayTests
 		using TestBoard board = TestBoard.OnPty("--relay", "1", "--mac", BridgeMac, "--peer", "mac=" + PeerMac + ";relay=2;bridge-mac=" + peersBridgeMac + ";usb=" + peerName);
 		using TestStudio studio = new TestStudio();
 		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
-		SerialController bridge = Driver(studio, studio.comms.GetDefaultController(), board.port);
+		SerialController bridge = studio.UseExactPort(studio.comms.GetDefaultController(), board.port);
 		Assert.True(studio.RunUntil(() => studio.Meta(bridge).IsRelayBridge()));
-		SerialController peer = Driver(studio, studio.comms.CreateController("Peer"), "/dev/tty.usbserial-" + peerName);
+		SerialController peer = studio.UseExactPort(studio.comms.CreateController("Peer"), "/dev/tty.usbserial-" + peerName);
 
 		Assert.True(studio.RunUntil(() => studio.Meta(peer).Status == peerStatus && (peerStatus != SerialControllerStatus.Connected || peer.Port.StartsWith("Relay via")), 20));
 		Assert.Equal(peerStatus == SerialControllerStatus.Connected, studio.Meta(peer).IsRelayPeer());

@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using BotTango.API;
 using CalveVan;
-using JalveVio.Bottango;
 using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
 using UnityEngine;
@@ -25,17 +23,8 @@ public sealed class TestStudio : IDisposable, IEventResponder
 	public TestStudio()
 	{
 		EngineHost.UnloadScene();
-		GameObject managers = new GameObject("Managers");
-		managers.AddComponent<EventsManager>();
-		managers.AddComponent<LogManager>();
-		managers.AddComponent<ProjectDefaults>();
-		managers.AddComponent<APIManager>();
-		managers.AddComponent<AnimationManager>();
-		managers.AddComponent<StudioSelectionManager>();
-		managers.AddComponent<PartDepot>();
+		Program.BuildScene();
 		EventsManager.Instance.RegisterResponder(this, true);
-		new GameObject("Serial Comms").AddComponent<SerialCommsManager>();
-		new GameObject("Control Schemes").AddComponent<ControlSchemeManager>();
 		EngineHost.RunFrame(0);
 	}
 
@@ -45,6 +34,15 @@ public sealed class TestStudio : IDisposable, IEventResponder
 	}
 
 	public SerialControllerMetaData Meta(SerialController controller) => comms.GetMetaDataForController(controller);
+
+	/// <summary>Points a USB driver at one exact port (the Select strategy).</summary>
+	public SerialController UseExactPort(SerialController controller, string port)
+	{
+		USBPortConnectionMetaData usb = Meta(controller).communicationTypeMetaData.portConnectionMetaData;
+		usb.portStrategy = USBPortConnectionMetaData.PortStrategy.Select;
+		usb.SearchExactPath = port;
+		return controller;
+	}
 
 	/// <summary>Runs frames on real time until the condition holds; false when the time ran out.</summary>
 	public bool RunUntil(Func<bool> condition, double seconds = 15)
