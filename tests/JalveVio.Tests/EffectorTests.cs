@@ -14,7 +14,7 @@ public class EffectorTests
 		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
 		SerialController driver = studio.UseExactPort(studio.comms.GetDefaultController(), board.port);
 		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.Connected));
-		Assert.True(studio.RunUntil(() => board.Received("tSYN").Count > 0));
+		Assert.True(studio.RunUntil(() => board.Received("tSYN").Count > 0 && studio.events.OfType<UIEvent_ControllerModulesUpdated>().Any()));
 		return driver;
 	}
 

@@ -17,7 +17,7 @@ public class RelayTests
 		SerialController peer = studio.UseExactPort(studio.comms.CreateController("Peer"), peerPort);
 		Assert.True(studio.WaitForStatus(bridge, SerialControllerStatus.Connected));
 		Assert.True(studio.WaitForStatus(peer, SerialControllerStatus.Connected));
-		Assert.True(studio.RunUntil(() => studio.Meta(peer).communicationTypeMetaData.sharedSerialAPIMetadata.relayType == SharedCalveVanAPIMetaData.RelayType.Disabled));
+		Assert.True(studio.RunUntil(() => new[] { bridge, peer }.All(c => studio.Meta(c).communicationTypeMetaData.sharedSerialAPIMetadata.relayType == SharedCalveVanAPIMetaData.RelayType.Disabled)));
 
 		SerialControllerCommunicationSwitcherUtil switcher = new SerialControllerCommunicationSwitcherUtil(null);
 		switcher.SetBridge(bridge);
