@@ -56,19 +56,22 @@ namespace JalveVio.Bottango.Articulation
 		public override bool IsValid => effector != null;
 
 		/// <summary>
-		/// Each keyframe is reported once processed; a cancelled computation stops between keyframes.
+		/// Works on a copy of the keyframes, as an edit may change them meanwhile (the cache then starts
+		/// again). Each keyframe is reported once processed; a cancelled computation stops between
+		/// keyframes.
 		/// </summary>
 		public override IEnumerable<IMovementCurve> GetAllCurves(CancellationToken cancellationToken, Action onKeyframeProcessed)
 		{
+			Keyframe[] frames = keyframes.ToArray();
 			List<IMovementCurve> curves = new List<IMovementCurve>();
-			for (int i = 0; i < keyframes.Count; i++)
+			for (int i = 0; i < frames.Length; i++)
 			{
 				if (cancellationToken.IsCancellationRequested)
 					break;
 				if (i > 0)
 				{
-					Keyframe from = keyframes[i - 1];
-					Keyframe to = keyframes[i];
+					Keyframe from = frames[i - 1];
+					Keyframe to = frames[i];
 					curves.Add(new BezierMovementCurve(effector.GetSerialIdentifier(), from.timeMS, to.timeMS - from.timeMS, from.value, to.value));
 				}
 				onKeyframeProcessed?.Invoke();
