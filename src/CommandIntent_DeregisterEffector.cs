@@ -5,8 +5,10 @@ using CalveVan;
 /// </summary>
 public class CommandIntent_DeregisterEffector : AbstractConfirmedCommandIntent
 {
+	public const string DEREGISTER_EFFECTOR = "xEFF";
+
 	public CommandIntent_DeregisterEffector(ISerialHardwareConfiguration configuration)
-		: base("Deregister Effector", "xEFF", configuration.GetIdentifier())
+		: base("Deregister Effector", DEREGISTER_EFFECTOR, configuration.GetIdentifier())
 	{
 	}
 }

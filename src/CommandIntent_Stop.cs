@@ -6,7 +6,7 @@ using CalveVan;
 public class CommandIntent_Stop : AbstractBaseCommandIntent
 {
 	public const string NAME = "Stop";
-	private const string STOP = "STOP";
+	public const string STOP = "STOP";
 
 	public override IExecutableCommand GetNextExecutableCommand(SerialCommunicationType communicationType, ICommandConfiguration commandConfiguration, long timeInMS)
 	{

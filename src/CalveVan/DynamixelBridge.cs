@@ -61,7 +61,7 @@ namespace CalveVan {
           motors[motor.GetIdentifier()] = motor;
           string velocity = Write(motor, motor.ControlTable.VelocityAddress, motor.MaxSpeed, motor.ControlTable.VelocitySize);
           return velocity != CalveVanCommandIntentBasicResponseHandler.READY ? velocity : Write(motor, motor.ControlTable.TorqueEnableAddress, 1, 1);
-        case "xEFF":
+        case CommandIntent_DeregisterEffector.DEREGISTER_EFFECTOR:
           if (motors.TryGetValue(api.parameters[0].ToString(), out motor)) {
             motors.Remove(motor.GetIdentifier());
             Release(motor);
@@ -84,7 +84,7 @@ namespace CalveVan {
         case SerialDynamixel.GOAL_POSITION:
           SyncWriteGoals(new[] { api });
           return CalveVanCommandIntentBasicResponseHandler.READY;
-        case "STOP":
+        case CommandIntent_Stop.STOP:
           foreach (DynamixelHardwareConfiguration registered in motors.Values) {
             Release(registered);
           }
