@@ -24,7 +24,8 @@ public class SerialControllerModules
 	public void Apply(SerialController controller, ISerialControllerCallbacks callbacks)
 	{
 		callbacks.OnControllerModulesReported(controller, this);
-		if (listenState == SharedCalveVanAPIMetaData.ListenState.ExportedAnimationsOnly)
+		if (listenState == SharedCalveVanAPIMetaData.ListenState.ExportedAnimationsOnly
+			|| listenState == SharedCalveVanAPIMetaData.ListenState.Toggleable_Exported)
 		{
 			callbacks.OnControllerReportedListenOnly(controller);
 		}

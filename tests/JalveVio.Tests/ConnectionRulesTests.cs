@@ -101,6 +101,17 @@ public class ConnectionRulesTests
 	}
 
 	[Fact]
+	public void ABoardToggledToExportedAnimationsDoesNotAcceptCommands()
+	{
+		using TestBoard board = TestBoard.OnPty("--cmd-src", "3");
+		using TestStudio studio = new TestStudio();
+		SerialController driver = SelectDriver(studio, board.port);
+
+		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.NotAcceptingCommands));
+		Assert.Equal(SharedCalveVanAPIMetaData.ListenState.Toggleable_Exported, studio.Meta(driver).communicationTypeMetaData.sharedSerialAPIMetadata.listenState);
+	}
+
+	[Fact]
 	public void HashFailIsResentUntilTheRetryLimitLeavesTheCommandUndelivered()
 	{
 		using ScriptedPort board = new ScriptedPort();
