@@ -8,9 +8,9 @@ using JalveVio.Core.Events;
 using UnityEngine;
 
 /// <summary>
-/// Starts the studio the way the engine would: builds the scene's objects, opens a new project and
-/// runs frames (about 60 a second) until Ctrl-C or --seconds N. Driver statuses and modals are
-/// printed, standing in for the studio's UI.
+/// Starts the studio the way the engine would: builds the scene's objects, casts the app start
+/// event, opens a new project and runs frames (about 60 a second) until Ctrl-C or --seconds N.
+/// Driver statuses and modals are printed, standing in for the studio's UI.
 /// </summary>
 public static class Program
 {
@@ -56,6 +56,7 @@ public static class Program
 		Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop = true; };
 
 		BuildScene();
+		Event_AppStart.CastEvent(new Event_AppStartArguments());
 		EventsManager.Instance.RegisterResponder(new ConsoleUI(), true);
 		EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
 
