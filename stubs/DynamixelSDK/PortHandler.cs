@@ -37,16 +37,32 @@ namespace DynamixelSDK
 			return port.IsOpen;
 		}
 
+		/// <summary>
+		/// Closes the port at once, as the SDK closes its handle: SerialPort.Close would first wait
+		/// for queued writes, which a vanished bus never takes.
+		/// </summary>
 		public void ClosePort()
 		{
+			if (port.IsOpen)
+				port.BaseStream.Dispose();
 			port.Close();
 		}
 
-		internal void Send(Packet packet)
+		/// <summary>False when the packet could not be written (the bus is gone).</summary>
+		internal bool Send(Packet packet)
 		{
-			port.DiscardInBuffer();
-			byte[] bytes = packet.Encode();
-			port.Write(bytes, 0, bytes.Length);
+			try
+			{
+				port.DiscardInBuffer();
+				byte[] bytes = packet.Encode();
+				port.Write(bytes, 0, bytes.Length);
+				return true;
+			}
+			catch (Exception e) when (e is TimeoutException || e is IOException || e is InvalidOperationException)
+			{
+				// Once the bus hangs up, writes time out or end with ObjectDisposedException (an InvalidOperationException).
+				return false;
+			}
 		}
 
 		internal Packet ReceiveStatus(int protocol)
@@ -78,7 +94,8 @@ namespace DynamixelSDK
 		private CommResult TxRx(PortHandler port, byte id, byte instruction, byte[] parameters, out Packet status)
 		{
 			status = null;
-			port.Send(new Packet { protocol = protocol, id = id, instruction = instruction, parameters = parameters });
+			if (!port.Send(new Packet { protocol = protocol, id = id, instruction = instruction, parameters = parameters }))
+				return CommResult.TxFail;
 			status = port.ReceiveStatus(protocol);
 			if (status == null)
 				return CommResult.RxTimeout;
@@ -144,8 +161,8 @@ namespace DynamixelSDK
 			List<byte> parameters = new List<byte>(Packet.Address(packetHandler.protocol, address));
 			parameters.AddRange(packetHandler.protocol == 1 ? new[] { (byte)size } : Packet.Value(size, 2));
 			parameters.AddRange(data);
-			port.Send(new Packet { protocol = packetHandler.protocol, id = Instruction.BroadcastId, instruction = Instruction.SyncWrite, parameters = parameters.ToArray() });
-			return CommResult.Success;
+			bool sent = port.Send(new Packet { protocol = packetHandler.protocol, id = Instruction.BroadcastId, instruction = Instruction.SyncWrite, parameters = parameters.ToArray() });
+			return sent ? CommResult.Success : CommResult.TxFail;
 		}
 	}
 }

@@ -75,6 +75,23 @@ public class DynamixelTests
 	}
 
 	[Fact]
+	public void StoppingADriverWhoseBusIsGoneLeavesTheStudioRunning()
+	{
+		TestBoard bus = TestBoard.DynamixelBus("--ids", "1,2");
+		using TestStudio studio = new TestStudio();
+		Dynamixel first = Motor(1);
+		Dynamixel second = Motor(2);
+		SerialController driver = Assign(studio, bus, first, second);
+		Move(first, 300);
+		Move(second, 300);
+		Assert.True(studio.RunUntil(() => bus.Log().Contains("bus write id=2 address=116 value=3000")));
+
+		bus.Dispose();
+		studio.comms.Clear();
+		Assert.True(studio.RunUntil(() => !driver.IsLive && !driver.IsPortOpen));
+	}
+
+	[Fact]
 	public void ExactPortMustBeSetAndPresent()
 	{
 		using TestStudio studio = new TestStudio();
