@@ -8,9 +8,9 @@ using UnityEngine.InputSystem;
 public interface ILiveControlMap
 {
 	string controlledName { get; }
-	/// <summary>The bound controls' paths ("device/control"), one per binding index.</summary>
+	/// <summary>The bound controls' paths ("/device/control"), one per binding index.</summary>
 	List<string> bindings { get; }
-	/// <summary>Whether every bound control's device is present.</summary>
+	/// <summary>Whether every bound control is found on a present device.</summary>
 	bool devicesPresent { get; }
 	void CheckDevices();
 	ILiveControlMap Clone();
@@ -30,7 +30,7 @@ public class LiveControlMap : ILiveControlMap
 
 	public void CheckDevices()
 	{
-		devicesPresent = bindings.All(binding => InputSystem.devices.Any(device => binding.StartsWith(device.name + "/")));
+		devicesPresent = bindings.All(binding => InputSystem.FindControl(binding) != null);
 	}
 
 	public ILiveControlMap Clone()

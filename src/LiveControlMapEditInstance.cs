@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Utilities;
 
 /// <summary>
 /// One live control editing session: practice, adding a control to a scheme, a map's settings, or
@@ -18,6 +20,7 @@ public class LiveControlMapEditInstance
 	private readonly Dictionary<ILiveControlMap, List<string>> originalBindings = new Dictionary<ILiveControlMap, List<string>>();
 	private int rebindingIndex;
 	private InputControl actuated;
+	private IDisposable nextPress;
 
 	public void Practice()
 	{
@@ -44,8 +47,8 @@ public class LiveControlMapEditInstance
 		rebindingControlMap = map;
 		rebindingIndex = bindingIndex;
 		actuated = null;
-		if (!waitingForInput)
-			InputSystem.onAnyControlActuated += OnControlActuated;
+		nextPress?.Dispose();
+		nextPress = InputSystem.onAnyButtonPress.CallOnce(OnControlActuated);
 		waitingForInput = true;
 	}
 
@@ -69,8 +72,8 @@ public class LiveControlMapEditInstance
 
 	private void StopWaiting()
 	{
-		if (waitingForInput)
-			InputSystem.onAnyControlActuated -= OnControlActuated;
+		nextPress?.Dispose();
+		nextPress = null;
 		waitingForInput = false;
 		actuated = null;
 	}

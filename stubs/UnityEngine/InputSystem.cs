@@ -1,5 +1,6 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem): the device list and the
-// device-change notification that the host raises when it adds or removes a device.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem): the device list, the
+// device-change notification that the host raises when it adds or removes a device, the
+// any-button-press observable with its CallOnce, and finding a present control by its path.
 using System;
 using System.Collections.Generic;
 
@@ -33,13 +34,61 @@ namespace UnityEngine.InputSystem
 	{
 		public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
 
-		/// <summary>Raised when a control of a present device is actuated (pressed or moved).</summary>
-		public static event Action<InputControl> onAnyControlActuated;
+		private static readonly ButtonPresses buttonPresses = new ButtonPresses();
 
-		/// <summary>The host reports that the user actuated a control.</summary>
+		/// <summary>Each press of a button of a present device.</summary>
+		public static IObservable<InputControl> onAnyButtonPress => buttonPresses;
+
+		/// <summary>The host reports that the user pressed a control.</summary>
 		public static void ActuateControl(InputControl control)
 		{
-			onAnyControlActuated?.Invoke(control);
+			buttonPresses.Press(control);
+		}
+
+		/// <summary>The control of a present device with that path ("/device/control"), or null.</summary>
+		public static InputControl FindControl(string path)
+		{
+			foreach (InputDevice device in _devices)
+			{
+				foreach (InputControl control in device.allControls)
+				{
+					if (string.Equals(control.path, path, StringComparison.OrdinalIgnoreCase))
+						return control;
+				}
+			}
+			return null;
+		}
+
+		private class ButtonPresses : IObservable<InputControl>
+		{
+			private readonly List<IObserver<InputControl>> observers = new List<IObserver<InputControl>>();
+
+			public IDisposable Subscribe(IObserver<InputControl> observer)
+			{
+				observers.Add(observer);
+				return new Unsubscriber(() => observers.Remove(observer));
+			}
+
+			public void Press(InputControl control)
+			{
+				foreach (IObserver<InputControl> observer in observers.ToArray())
+					observer.OnNext(control);
+			}
+		}
+
+		private class Unsubscriber : IDisposable
+		{
+			private readonly Action unsubscribe;
+
+			public Unsubscriber(Action unsubscribe)
+			{
+				this.unsubscribe = unsubscribe;
+			}
+
+			public void Dispose()
+			{
+				unsubscribe();
+			}
 		}
 
 		private static readonly List<InputDevice> _devices = new List<InputDevice>();
@@ -67,17 +116,52 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem
 {
-	/// <summary>One control of a device (a button, an axis), named by its path "device/control".</summary>
+	/// <summary>One control of a device (a button, an axis), named by its path "/device/control".</summary>
 	public class InputControl
 	{
 		public InputDevice device { get; }
 		public string name { get; }
-		public string path => device.name + "/" + name;
+		public string path => "/" + device.name + "/" + name;
 
 		public InputControl(InputDevice device, string name)
 		{
 			this.device = device;
 			this.name = name;
+		}
+	}
+}
+
+namespace UnityEngine.InputSystem.Utilities
+{
+	public static class Observable
+	{
+		/// <summary>Calls the action with the source's next value only.</summary>
+		public static IDisposable CallOnce<TValue>(this IObservable<TValue> source, Action<TValue> action)
+		{
+			CallOnceObserver<TValue> observer = new CallOnceObserver<TValue>(action);
+			observer.subscription = source.Subscribe(observer);
+			return observer.subscription;
+		}
+
+		private class CallOnceObserver<TValue> : IObserver<TValue>
+		{
+			private readonly Action<TValue> action;
+			public IDisposable subscription;
+
+			public CallOnceObserver(Action<TValue> action)
+			{
+				this.action = action;
+			}
+
+			public void OnNext(TValue value)
+			{
+				subscription.Dispose();
+				action(value);
+			}
+
+			public void OnCompleted() { }
+
+			public void OnError(Exception error) { }
 		}
 	}
 }

@@ -24,11 +24,11 @@ public class ControlSchemeTests
 		Assert.True(first.lastSelected);
 		Assert.True(StudioSaveLoad.saveStateDirty);
 
-		first.maps.Add(new LiveControlMap("Head", "Pad/leftStick"));
+		first.maps.Add(new LiveControlMap("Head", "/Pad/leftStick"));
 		ControlScheme copy = Manager.DuplicateControlScheme(first);
 		Assert.Same(copy, Manager.activeControlScheme);
 		Assert.False(first.lastSelected);
-		Assert.Equal(new[] { "Pad/leftStick" }, copy.maps.Single().bindings);
+		Assert.Equal(new[] { "/Pad/leftStick" }, copy.maps.Single().bindings);
 		Assert.NotSame(first.maps[0], copy.maps[0]);
 
 		Manager.DeleteControlScheme(copy);
@@ -65,7 +65,7 @@ public class ControlSchemeTests
 		try
 		{
 			ControlScheme saved = new ControlScheme("Saved");
-			saved.maps.Add(new LiveControlMap("Jaw", "RestorePad/south"));
+			saved.maps.Add(new LiveControlMap("Jaw", "/RestorePad/south"));
 			saved.lastSelected = withLastSelected;
 			Manager.RestoreControlSchemes(new List<ControlScheme> { new ControlScheme("Other"), saved });
 
@@ -83,7 +83,7 @@ public class ControlSchemeTests
 	{
 		using TestStudio studio = new TestStudio();
 		ControlScheme scheme = Manager.CreateNewControlScheme();
-		LiveControlMap map = new LiveControlMap("Eyes", "ChangePad/east");
+		LiveControlMap map = new LiveControlMap("Eyes", "/ChangePad/east");
 		scheme.maps.Add(map);
 		InputDevice pad = new InputDevice("ChangePad", "east");
 
@@ -106,23 +106,23 @@ public class ControlSchemeTests
 		{
 			ControlScheme scheme = Manager.CreateNewControlScheme();
 			Manager.SetActiveControlScheme(scheme);
-			LiveControlMap map = new LiveControlMap("Arm", "EditPad/south");
+			LiveControlMap map = new LiveControlMap("Arm", "/EditPad/south");
 			scheme.maps.Add(map);
 
 			Manager.SettingsMap(map);
 			Manager.RebindInputOnMapAndBindingIndex(map, 1);
 			InputSystem.ActuateControl(pad.allControls[1]);
 			Manager.Update();
-			Assert.Equal(new[] { "EditPad/south", "EditPad/north" }, map.bindings);
+			Assert.Equal(new[] { "/EditPad/south", "/EditPad/north" }, map.bindings);
 
 			Manager.RebindInputOnMapAndBindingIndex(map);
 			InputSystem.ActuateControl(pad.allControls[1]);
 			Manager.Update();
-			Assert.Equal(new[] { "EditPad/north", "EditPad/north" }, map.bindings);
+			Assert.Equal(new[] { "/EditPad/north", "/EditPad/north" }, map.bindings);
 
 			EventsManager.Instance.SendEvent(new UIEvent_ControlMapConfigurationCompleted());
 			Assert.Null(Manager.editInstance);
-			Assert.Equal(new[] { "EditPad/north", "EditPad/north" }, map.bindings);
+			Assert.Equal(new[] { "/EditPad/north", "/EditPad/north" }, map.bindings);
 		}
 		finally
 		{
@@ -139,18 +139,18 @@ public class ControlSchemeTests
 		try
 		{
 			ControlScheme scheme = Manager.CreateNewControlScheme();
-			LiveControlMap map = new LiveControlMap("Arm", "ModePad/south");
+			LiveControlMap map = new LiveControlMap("Arm", "/ModePad/south");
 			scheme.maps.Add(map);
 			Manager.BeginAddControl(scheme);
 			Manager.RebindInputOnMapAndBindingIndex(map, 0);
 			InputSystem.ActuateControl(pad.allControls[1]);
 			Manager.Update();
-			Assert.Equal(new[] { "ModePad/north" }, map.bindings);
+			Assert.Equal(new[] { "/ModePad/north" }, map.bindings);
 
 			EventsManager.Instance.SendEvent(new UIEvent_SetModeHardware());
 			Assert.Null(Manager.editInstance);
 			Assert.Single(studio.events.OfType<UIEvent_ControlMapEditingEnded>());
-			Assert.Equal(new[] { "ModePad/south" }, map.bindings);
+			Assert.Equal(new[] { "/ModePad/south" }, map.bindings);
 			Assert.Single(scheme.maps);
 		}
 		finally
