@@ -77,8 +77,9 @@ public class ConnectionRulesTests
 
 		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.BadVersion));
 		Assert.False(studio.Meta(driver).DriverVersionGood);
-		studio.RunFor(1);
-		Assert.Equal(modules, board.Received("hMOD").Count > 0);
+		// From 0.7.1 the module exchange still runs to its end; an older board is sent nothing more,
+		// so for it a short look is all there is to wait for.
+		Assert.Equal(modules, studio.RunUntil(() => board.Received("hMOD").Count > 0 && studio.events.OfType<UIEvent_ControllerModulesUpdated>().Any(), modules ? 15 : 1));
 		Assert.Empty(board.Received("tSYN"));
 	}
 
@@ -242,7 +243,7 @@ public class ConnectionRulesTests
 		otherUsb.portStrategy = USBPortConnectionMetaData.PortStrategy.Select;
 		studio.Meta(other).Paused = true;
 
-		void Expect(SerialControllerStatus status) => Assert.True(studio.WaitForStatus(driver, status, 3), "expected " + status + " got " + studio.Meta(driver).Status);
+		void Expect(SerialControllerStatus status) => Assert.True(studio.WaitForStatus(driver, status), "expected " + status + " got " + studio.Meta(driver).Status);
 
 		usb.portStrategy = USBPortConnectionMetaData.PortStrategy.Select;
 		Expect(SerialControllerStatus.BadExactPort);

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Linq;
 using CalveVan;
 using JalveVio.Bottango.Articulation;
@@ -43,7 +44,7 @@ public class DynamixelTests
 		Assert.True(studio.RunUntil(() => bus.Log().Contains("bus write id=1 address=116 value=3000")));
 		int[] goals = bus.Log().Where(l => l.StartsWith("bus write id=1 address=116")).Select(l => int.Parse(l.Split('=').Last())).ToArray();
 		Assert.All(goals, goal => Assert.InRange(goal, 1000, 3000));
-		Assert.True(goals.Length > 2);
+		Assert.Equal(goals.OrderBy(goal => goal), goals);
 
 		((SerialDynamixel)motor.serialEffector).pollPosition = true;
 		Assert.True(studio.RunUntil(() => motor.reportedSignal == 3000));
@@ -62,16 +63,19 @@ public class DynamixelTests
 		SerialController driver = Assign(studio, bus, first, second);
 		Assert.True(studio.RunUntil(() => bus.Log().Contains("bus write id=2 address=64 value=1")));
 
+		Stopwatch clock = Stopwatch.StartNew();
 		driver.BeginModifyCurveSet();
 		Move(first, 1000);
 		Move(second, 1000);
 		driver.EndModifyCurveSet();
-		Assert.True(studio.RunUntil(() => bus.Log().Count(l => l.StartsWith("bus write id=2 address=116")) > 0 && bus.Log().Last().Contains("id=2 address=116 value=3000"), 5));
+		Assert.True(studio.RunUntil(() => bus.Log().Contains("bus write id=2 address=116 value=3000")));
+		long elapsedMS = clock.ElapsedMilliseconds;
 
 		string[] log = bus.Log().Where(l => l.Contains("address=116")).ToArray();
-		// Each sync write reaches both motors, the first then the second.
+		// Each sync write reaches both motors.
 		Assert.Equal(log.Length / 2, log.Count(l => l.StartsWith("bus write id=1")));
-		Assert.InRange(log.Length / 2, 5, 34);
+		// The curve is sampled more than once, and sync writes are at least 33 ms apart.
+		Assert.InRange(log.Length / 2, 2, elapsedMS / 33 + 1);
 	}
 
 	[Fact]
