@@ -92,7 +92,6 @@ namespace UnityEngine.InputSystem
 		}
 
 		private static readonly List<InputDevice> _devices = new List<InputDevice>();
-		public static IReadOnlyList<InputDevice> devices => _devices;
 
 		private static readonly List<InputDevice> disconnected = new List<InputDevice>();
 
