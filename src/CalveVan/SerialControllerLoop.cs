@@ -51,17 +51,21 @@ namespace CalveVan {
 
     /// <summary>
     /// Each start gets a fresh thread. Whether it ends normally or by exception, the finally block
-    /// closes the port, resets state and reports the stop, so a caller can start again afterwards.
+    /// closes its own port, resets state and reports the stop, so a caller can start again
+    /// afterwards. A thread that a later start has replaced resets none of the new thread's state.
     /// </summary>
     private void OpenThread() {
       _rebootInProgress = false;
+      _terminateLoopThread = false;
 
       _loopThread = new Thread (
       (System.Object s) => {
+        ISerialBridge bridge = null;
         try {
           CheckForInterrupt();
 
           OpenSerialBridge();
+          bridge = _bridge;
           if (!_terminateLoopThread) {
             ReadWriteLoop(_callbacks);
           }
@@ -86,20 +90,20 @@ namespace CalveVan {
             // A stop command is sent only after a handshake, and never during a reboot, because a
             // rebooting device would not take it.
             if (_handshakeSuccess && !_rebootInProgress) {
-              _bridge?.SendStopCommand(_controller.GetStopCommand());
+              bridge?.SendStopCommand(_controller.GetStopCommand());
             }
           }
           catch (Exception e) {
             Utils.Log("unable to send stop: " + e);
           }
           
-          _bridge?.ClosePort();
-          _handshakeSuccess = false;
-          _loopThread = null;
-          _pendingExecutableCommand = null;
-          // The terminate flag is cleared here so the next OpenThread loop is not ended at once by
-          // an earlier Stop.
-          _terminateLoopThread = false;
+          bridge?.ClosePort();
+          if (_loopThread == Thread.CurrentThread || _loopThread == null) {
+            _handshakeSuccess = false;
+            _loopThread = null;
+            _pendingExecutableCommand = null;
+            _terminateLoopThread = false;
+          }
 
           _callbacks.OnControllerStopped(_controller, _loopConfig.portDisplayName);
         }
@@ -158,7 +162,8 @@ namespace CalveVan {
 
     /// <summary>
     /// Stop only asks the loop to end and waits up to 500 ms. If the thread is still inside a
-    /// blocking send or read, it keeps running and closes the port itself later.
+    /// blocking send or read, it keeps running and closes its port itself later; it leaves its loop
+    /// once it is no longer the loop's thread.
     /// </summary>
     public void Stop() {
       Utils.Log("SerialControllerLoop.Stop()");
@@ -170,7 +175,7 @@ namespace CalveVan {
     }
 
     private void ReadWriteLoop(ISerialControllerCallbacks callbacks) {
-      while (!_terminateLoopThread) {
+      while (!_terminateLoopThread && _loopThread == Thread.CurrentThread) {
         CheckForInterrupt();
 
         Transmit(callbacks);
@@ -409,8 +414,8 @@ namespace CalveVan {
         return;
       }
 
+      string v = response as string;
       if (response is string) {
-        string v = response as string;
 
         // if we are not connected to a relay device we could be passed up a peer message by accident.
         // in that case handle the actual inner content of the message.
@@ -426,7 +431,7 @@ namespace CalveVan {
         if (v.StartsWith(REQUEST)) {
           Utils.Log("REQUEST: Recieved incoming request: " + response + " from driver: " + _controller.Name);
 
-          callbacks.OnIncomingRequest(_controller, response as string);
+          callbacks.OnIncomingRequest(_controller, v);
           return;
         }
         else if (v.StartsWith(ERROR)) {
@@ -495,15 +500,15 @@ namespace CalveVan {
 
         Utils.Log("<< " + string.Format("(t{0:0,0}) {1} \"{2}\" (round trip time: {3}", SerialTime.Now, _controller.Name, response.ToString(), roundtrip) + "ms)");
 
-        // Hash-fail and timeout replies only mark the pending command for resend. The retry limit
-        // is checked in Transmit.
-        if (response is string && (response as string).StartsWith(HASH_FAILED)) {
+        // Hash-fail and timeout replies, unwrapped on a relay link, only mark the pending command
+        // for resend. The retry limit is checked in Transmit.
+        if (response is string && v.StartsWith(HASH_FAILED)) {
           Utils.Log("Recieved hash failed");
           // mark bad tx
           _pendingExecutableCommand.txSuccess = false;
           return;
         }
-        else if (response is string && (response as string).StartsWith(TIME_OUT)) {
+        else if (response is string && v.StartsWith(TIME_OUT)) {
           Utils.Log("Recieved time out");
           // mark bad tx
           _pendingExecutableCommand.txSuccess = false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using CalveVan;
 using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
@@ -12,10 +13,13 @@ using Xunit;
 public class RecordingCallbacks : DispatchProxy
 {
 	public readonly List<string> calls = new List<string>();
+	/// <summary>Runs on the calling thread before the call returns, so a test can hold a loop thread.</summary>
+	public Action<string> during = name => { };
 
 	protected override object Invoke(MethodInfo targetMethod, object[] args)
 	{
-		calls.Add(targetMethod.Name);
+		lock (calls) calls.Add(targetMethod.Name);
+		during(targetMethod.Name);
 		return null;
 	}
 
@@ -138,6 +142,35 @@ public class ConnectionRulesTests
 		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.CommandUndelivered));
 		Assert.True(studio.Meta(driver).Disabled);
 		Assert.Contains(studio.events.OfType<UIEvent_ShowGenericModal>(), m => m.data.bodyText.Contains("Command not recieved"));
+	}
+
+	[Fact]
+	public void ALoopStartsAgainAfterADoubleStopAndAfterAStopThatGaveUpOnItsBlockedThread()
+	{
+		using TestStudio studio = new TestStudio();
+		(SerialController peer, SerialControllerLoopConfiguration loop) = RelayTests.PeerLoop();
+		(ISerialControllerCallbacks callbacks, RecordingCallbacks record) = RecordingCallbacks.Create();
+		ManualResetEventSlim held = new ManualResetEventSlim();
+		record.during = name => { if (name == "OnIncomingRequest") { held.Set(); Thread.Sleep(1500); } };
+		int Stops() { lock (record.calls) return record.calls.Count(c => c == "OnControllerStopped"); }
+		bool SendsItsHandshake() => studio.RunUntil(() => peer.IsLive && peer.GetNextQueuedRelayWrite() != null);
+
+		peer.Start(loop, null, callbacks);
+		Assert.True(SendsItsHandshake());
+		peer.Stop();
+		peer.Stop();
+		peer.Start(loop, null, callbacks);
+		Assert.True(SendsItsHandshake());
+
+		peer.HandleResponseFromRelay("uR,1,reqHold");
+		Assert.True(held.Wait(5000));
+		peer.Stop();
+		peer.Start(loop, null, callbacks);
+		// The old thread ends once released and closes only its own link.
+		Assert.True(studio.RunUntil(() => Stops() >= 2));
+		Assert.True(peer.IsLive && peer.IsPortOpen);
+		Assert.True(SendsItsHandshake());
+		peer.Stop();
 	}
 
 	[Fact]

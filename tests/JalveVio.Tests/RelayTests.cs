@@ -9,6 +9,15 @@ public class RelayTests
 	private const string BridgeMac = "AAAAAAAAAAA1";
 	private const string PeerMac = "BBBBBBBBBBB2";
 
+	/// <summary>A relay peer's loop on its own; the bridge controller it is passed through is never started.</summary>
+	public static (SerialController, SerialControllerLoopConfiguration) PeerLoop()
+	{
+		SerialController bridge = new SerialController(new SerialControllerMetaData("Bridge").GenerateConfiguration());
+		SerialController peer = new SerialController(new SerialControllerMetaData("Peer").GenerateConfiguration());
+		BridgeStartArguments_Relay args = new BridgeStartArguments_Relay { peerController = peer, bridgeController = bridge, VersionNumber = "0.7.1p6a", APIVersion = 9 };
+		return (peer, new SerialControllerLoopConfiguration { serialCommunicationType = SerialCommunicationType.Relay, BridgeStartArguments = args, portDisplayName = "Relay" });
+	}
+
 	/// <summary>Two boards on USB; the first is made a bridge and the second its peer, through the switcher.</summary>
 	private static (SerialController bridge, SerialController peer) SetUpRelay(TestStudio studio, TestBoard board, string peerPort)
 	{
@@ -49,6 +58,31 @@ public class RelayTests
 		Assert.True(studio.RunUntil(() => board.Received("rSVP", PeerMac).Count == 1));
 		Assert.Empty(board.Received("rSVP"));
 		Assert.Contains(board.Received("pRLY"), line => line.StartsWith("pRLY,1,rSVP,5"));
+
+		// The peer's stop button, passed up by the bridge, stops all movement.
+		board.SendLine("uR,1,reqStop");
+		Assert.True(studio.RunUntil(() => board.Received("pRLY,1,xCRV").Count == 1));
+	}
+
+	[Fact]
+	public void AHashFailurePassedUpToAPeerResendsItsCommand()
+	{
+		using TestStudio studio = new TestStudio();
+		(SerialController peer, SerialControllerLoopConfiguration loop) = PeerLoop();
+		// With the time held, no command expires, so only the hash failure can resend it.
+		SerialTime.Now = 1000;
+		try
+		{
+			peer.Start(loop, null, RecordingCallbacks.Create().Item1);
+			Assert.True(studio.RunUntil(() => peer.GetNextQueuedRelayWrite() != null));
+			peer.HandleResponseFromRelay("uR,1,HASH_FAIL");
+			Assert.True(studio.RunUntil(() => peer.GetNextQueuedRelayWrite() != null));
+		}
+		finally
+		{
+			peer.Stop();
+			SerialTime._time = new StopwatchTimePrivder();
+		}
 	}
 
 	[Fact]
