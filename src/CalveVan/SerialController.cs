@@ -225,6 +225,7 @@ namespace CalveVan {
 			ISerialEffector effector = configuration.CreateEffector(this);
 			if (effector == null) {
 				Utils.Log ("ERR: Attempting to register an unknown effector type");
+				_hardwareEffectors.Remove (configuration);
 				return null;
 			} else {
 				Utils.Log ("Adding " + effector.GetDescription ());
@@ -432,9 +433,8 @@ namespace CalveVan {
 
 			//get something to deregister if needed
 			ISerialHardwareConfiguration toRemove = null;
-			// Equal counts are taken as in sync, which skips the scans; this is only exact while
-			// each set holds only the other's members.
-			if (_hardwareEffectors.Count != _effectorsOnDevice.Count) {
+			// Equal sets are in sync, which skips the scans.
+			if (!_hardwareEffectors.SetEquals (_effectorsOnDevice)) {
 				foreach (ISerialHardwareConfiguration hardware in _effectorsOnDevice) {
 					if (!_hardwareEffectors.Contains (hardware)) {
 						toRemove = hardware;
@@ -463,7 +463,7 @@ namespace CalveVan {
 
 			//get something to register if needed
 			ISerialHardwareConfiguration toAdd = null;
-			if (_hardwareEffectors.Count != _effectorsOnDevice.Count) {
+			if (!_hardwareEffectors.SetEquals (_effectorsOnDevice)) {
 				foreach (ISerialHardwareConfiguration hardware in _hardwareEffectors) {
 					if (!_effectorsOnDevice.Contains (hardware)) {
 						toAdd = hardware;

@@ -158,6 +158,22 @@ public class EffectorTests
 	}
 
 	[Fact]
+	public void AnEffectorReplacedAtOnceIsDeregisteredAndItsSuccessorRegistered()
+	{
+		using TestBoard board = TestBoard.OnPty();
+		using TestStudio studio = new TestStudio();
+		ConnectedDriver(studio, board);
+		EffectorPart a = Assign(studio, new Motor("A", new PinServoHardwareConfiguration(3, 1000, 2000, 3000, () => 1500)));
+		Assert.True(studio.RunUntil(() => board.Received("rSVP").Count == 1));
+
+		a.DeregisterWithSerialController();
+		Assign(studio, new Motor("B", new PinServoHardwareConfiguration(4, 1000, 2000, 3000, () => 1500)));
+		Assert.True(studio.RunUntil(() => board.Received("xEFF").Count == 1 && board.Received("rSVP").Count == 2));
+		Assert.Equal("xEFF,3", board.Received("xEFF").Single());
+		Assert.StartsWith("rSVP,4", board.Received("rSVP").Last());
+	}
+
+	[Fact]
 	public void DuplicateOrIncompatibleHardwareIsRefused()
 	{
 		SerialController controller = new SerialController(new SerialControllerMetaData("x").GenerateConfiguration());
