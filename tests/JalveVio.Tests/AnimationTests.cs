@@ -176,7 +176,7 @@ public class AnimationTests
 	}
 
 	[Fact]
-	public void IKEquivalentOfARootWithoutAncestorsHangsFromTheGivenParent()
+	public void IKEquivalentOfARootWithoutAncestorsHangsFromTheGivenParentUntilDestroyed()
 	{
 		EngineHost.UnloadScene();
 		new GameObject("Managers").AddComponent<PartDepot>();
@@ -189,7 +189,7 @@ public class AnimationTests
 		Assert.Null(ik.topLevelParent);
 		Assert.Same(sim.transform, ik.rootObject.transform.parent);
 		ik.Destroy();
-		Assert.True(ik.rootObject != null);
+		Assert.True(ik.rootObject == null);
 		EngineHost.UnloadScene();
 	}
 }

@@ -174,13 +174,17 @@ namespace JalveVio.Bottango
 
     /// <summary>
     /// Destroying the top holder removes the whole sim hierarchy. When the root has no ancestors,
-    /// topLevelParent is null and the sim root under parentTransform is left in place.
+    /// topLevelParent is null and the sim root under parentTransform is destroyed instead.
     /// </summary>
     public void Destroy()
     {
       if(topLevelParent != null)
       {
         GameObject.Destroy(topLevelParent.gameObject);
+      }
+      else
+      {
+        GameObject.Destroy(rootObject);
       }
     }
     public void SetSyncronizeWithParts(bool sync)
