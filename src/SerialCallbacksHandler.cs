@@ -147,7 +147,7 @@ public class SerialCallbacksHandler : ISerialControllerCallbacks {
                     // UnmatchedPeerState.
                     if (modules.bridgeMac != null) {
                         foreach (SerialController otherController in SerialCommsManager.Instance.GetAllControllers()) {
-                            byte[] bridgeMac = SerialCommsManager.Instance.GetMetaDataForController(otherController).communicationTypeMetaData.sharedSerialAPIMetadata.lastRecievedMACAddress;
+                            byte[] bridgeMac = SerialCommsManager.Instance.GetMetaDataForController(otherController).communicationTypeMetaData.sharedSerialAPIMetadata?.lastRecievedMACAddress;
                             // A controller only counts as the bridge when its last received MAC
                             // matches and it is itself a relay bridge; the first such match wins.
                             if (bridgeMac != null && SharedCalveVanAPIMetaData.MacMatches(modules.bridgeMac, bridgeMac)

@@ -90,13 +90,13 @@ public class SerialControllerCommunicationSwitcherUtil
 					Dispose(didSwitch: true);
 				}
 			}
-			else if (metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.peerWaitingOnBridgeToTransition)
+			else if (metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata?.peerWaitingOnBridgeToTransition == true)
 			{
 				metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.peerWaitingOnBridgeToTransition = false;
 				SerialCommsManager.Instance.StopController(controller);
 				Dispose(didSwitch: true);
 			}
-			else if (metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.switchControllerToUSBSerialOnReboot)
+			else if (metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata?.switchControllerToUSBSerialOnReboot == true)
 			{
 				// This pass does not call Dispose, so onComplete is not raised.
 				CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);

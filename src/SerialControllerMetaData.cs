@@ -68,7 +68,7 @@ public class SerialControllerMetaData
 
 	public bool IsRelayBridge()
 	{
-		return communicationType != SerialCommunicationType.Relay && communicationTypeMetaData.sharedSerialAPIMetadata.relayType == SharedCalveVanAPIMetaData.RelayType.Bridge;
+		return communicationType != SerialCommunicationType.Relay && communicationTypeMetaData.sharedSerialAPIMetadata?.relayType == SharedCalveVanAPIMetaData.RelayType.Bridge;
 	}
 
 	public bool IsRelayPeer()
