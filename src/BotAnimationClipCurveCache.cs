@@ -17,6 +17,7 @@ public class BotAnimationClipCurveCache
 	private CancellationTokenSource cancelTokeSource;
 
 	private bool stopped;
+	private readonly object publishLock = new object();
 
 	public BotAnimationClipCurveCache(BotAnimationClip clip)
 	{
@@ -29,11 +30,14 @@ public class BotAnimationClipCurveCache
 	/// </summary>
 	public void MarkDirty()
 	{
-		cachedCurves = null;
-
-		if (cancelTokeSource != null)
+		lock (publishLock)
 		{
-			cancelTokeSource.Cancel();
+			cachedCurves = null;
+
+			if (cancelTokeSource != null)
+			{
+				cancelTokeSource.Cancel();
+			}
 		}
 
 		if (stopped)
@@ -88,11 +92,14 @@ public class BotAnimationClipCurveCache
 	public void Stop()
 	{
 		// After Stop, MarkDirty never restarts caching, so this cache stays incomplete.
-		cachedCurves = null;
-
-		if (cancelTokeSource != null)
+		lock (publishLock)
 		{
-			cancelTokeSource.Cancel();
+			cachedCurves = null;
+
+			if (cancelTokeSource != null)
+			{
+				cancelTokeSource.Cancel();
+			}
 		}
 		cancelTokeSource = null;
 		cacheThread = null;
@@ -149,13 +156,16 @@ public class BotAnimationClipCurveCache
 			}
 		}
 
-		// Results are published only if the run was not cancelled, so stale curves never replace a
-		// newer request's output.
-		if (cancellationToken.IsCancellationRequested)
+		// Results are published only if the run was not cancelled, checked under the lock that
+		// clearing and cancelling take, so stale curves never replace a newer request's output.
+		lock (publishLock)
 		{
-			return;
-		}
+			if (cancellationToken.IsCancellationRequested)
+			{
+				return;
+			}
 
-		cachedCurves = curves;
+			cachedCurves = curves;
+		}
 	}
 }

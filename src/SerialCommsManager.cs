@@ -113,11 +113,11 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder
 		{
 			uIDSearchHelper.Dispose();
 			uIDSearchHelper = null;
-
-			// The wait queue is reset only when a searcher existed. After StopAll has already
-			// disposed it, an old queue can remain until SetLive(false) or the next pass.
-			controllersWaitingForSearcher = new List<SerialController>();
 		}
+
+		// The wait queue is reset even when StopAll has already disposed the searcher, so no
+		// removed controller is searched for again.
+		controllersWaitingForSearcher = new List<SerialController>();
 	}
 
 	private void OnDestroy()

@@ -58,8 +58,8 @@ public class SerialUIDSearchHelper
                 .Where(c => c.fullyClosed).ToList();
 
             // Handshakes are taken from every active probe, not only closed ones, so a port can be
-            // offered by handshake before its probe finishes.
-            handshakeSearchControllers.AddRange(activeSearchControllers.Where(c => c.handshake));
+            // offered by handshake before its probe finishes. Each probe is taken once.
+            handshakeSearchControllers.AddRange(activeSearchControllers.Where(c => c.handshake && !handshakeSearchControllers.Contains(c)));
 
             // A closed probe that reported a UID counts as successful. One without a UID marks its
             // port invalid.
