@@ -124,7 +124,7 @@ namespace CalveVan {
       _openingPortName = _loopConfig.portDisplayName;
 
       // JustLog mode replaces every link type, so no hardware is touched at all.
-      if (Config.SerialMode == SerialMode_Bottango.JustLog) {
+      if (Config.SerialMode == SerialMode.JustLog) {
         _bridge = new JustLogSerialBridge();
       }
       else {

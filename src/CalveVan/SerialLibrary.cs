@@ -7,20 +7,15 @@ namespace CalveVan {
     JustLog
   }
 
-  public enum SerialMode_Bottango {
-    REAL,
-    JustLog
-  }
-
   public static class Config {
     /// <summary>JustLog replaces every link with one that only logs, so no hardware is touched.</summary>
-    public static SerialMode_Bottango SerialMode { get; internal set; } = SerialMode_Bottango.REAL;
+    public static SerialMode SerialMode { get; internal set; } = SerialMode.REAL;
   }
 
   public static class SerialLibrary {
     public static void Setup(ILogger logger, SerialMode mode) {
       Utils.Logger = logger;
-      Config.SerialMode = mode == SerialMode.JustLog ? SerialMode_Bottango.JustLog : SerialMode_Bottango.REAL;
+      Config.SerialMode = mode;
     }
   }
 
