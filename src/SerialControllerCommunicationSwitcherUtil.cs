@@ -41,12 +41,12 @@ public class SerialControllerCommunicationSwitcherUtil
 		{
 			// This is set when the type is already Serial but the relay metadata still marks the
 			// driver as a peer, so it is handled as a peer.
-			bool flag = false;
+			bool serialMarkedAsPeer = false;
 			if (metaDataForController.communicationType == SerialCommunicationType.Serial && metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata != null && metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.relayType == SharedCalveVanAPIMetaData.RelayType.Peer)
 			{
-				flag = true;
+				serialMarkedAsPeer = true;
 			}
-			if (metaDataForController.IsRelayBridge() || metaDataForController.IsRelayPeer() || flag)
+			if (metaDataForController.IsRelayBridge() || metaDataForController.IsRelayPeer() || serialMarkedAsPeer)
 			{
 				// This is the second pass after the relay configuration command has completed.
 				// Only now is the type set to Serial and the controller stopped.
@@ -59,7 +59,7 @@ public class SerialControllerCommunicationSwitcherUtil
 				}
 				else
 				{
-					if (metaDataForController.IsRelayPeer() || flag)
+					if (metaDataForController.IsRelayPeer() || serialMarkedAsPeer)
 					{
 						// Without a handshake, no relay command can reach the device. Instead, the
 						// flag is set so the switch to USB happens on reboot, and the caller is
@@ -82,9 +82,8 @@ public class SerialControllerCommunicationSwitcherUtil
 						metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.switchMetadataToUSBSerialOnReboot = true;
 					}
 					CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
-					// Relay state token 0 is used here to leave relay mode. Bridge uses 1 and peer
-					// uses 2 with the bridge's MAC address.
-					commandIntent_SetConfiguration.SetRelayStateTokens(0, null);
+					// The USB relay state takes the board out of relay mode.
+					commandIntent_SetConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_USB, null);
 					controller.AddPriorityCommand(commandIntent_SetConfiguration);
 					EventsManager.Instance.SendEvent(new UIEvent_DriverConnectionTypeChanged(controller));
 					Dispose(didSwitch: true);
@@ -100,7 +99,7 @@ public class SerialControllerCommunicationSwitcherUtil
 			{
 				// This pass does not call Dispose, so onComplete is not raised.
 				CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
-				commandIntent_SetConfiguration.SetRelayStateTokens(0, null);
+				commandIntent_SetConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_USB, null);
 				controller.AddPriorityCommand(commandIntent_SetConfiguration);
 				metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.switchControllerToUSBSerialOnReboot = false;
 			}
@@ -136,7 +135,7 @@ public class SerialControllerCommunicationSwitcherUtil
 		else if (relayType == SharedCalveVanAPIMetaData.RelayType.Peer || relayType == SharedCalveVanAPIMetaData.RelayType.Disabled)
 		{
 			CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
-			commandIntent_SetConfiguration.SetRelayStateTokens(1, null);
+			commandIntent_SetConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_BRIDGE, null);
 			controller.AddPriorityCommand(commandIntent_SetConfiguration);
 			// The relay command is queued first. The type then becomes Serial, because a bridge is
 			// reached over its USB link.
@@ -194,7 +193,7 @@ public class SerialControllerCommunicationSwitcherUtil
 		controller.AddPriorityCommand(commandIntent_RequestMACAddress);
 		byte[] lastRecievedMACAddress = SerialCommsManager.Instance.GetMetaDataForController(bridgeController).communicationTypeMetaData.sharedSerialAPIMetadata.lastRecievedMACAddress;
 		CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
-		commandIntent_SetConfiguration.SetRelayStateTokens(2, lastRecievedMACAddress);
+		commandIntent_SetConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_PEER, lastRecievedMACAddress);
 		controller.AddPriorityCommand(commandIntent_SetConfiguration);
 		(metaDataForController.communicationTypeMetaData as SerialCommunicationType_RelayPeer_MetaData).associatedBridgeControllerMetadata = SerialCommsManager.Instance.GetMetaDataForController(bridgeController);
 		metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.peerWaitingOnBridgeToTransition = false;
