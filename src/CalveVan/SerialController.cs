@@ -95,10 +95,10 @@ namespace CalveVan {
 			_bridgePassDownToPeerIntentInProgress = null;
 			_curveSyncWriteIntentInProgress = null;
 
-			IExecutableCommand EXEC;
+			IExecutableCommand commandToDrop;
 			// Pass-through retries belong to the previous session and are dropped rather than
 			// resent on the new bridge.
-			while(passThroughToRetry.TryDequeue(out EXEC)) {}
+			while(passThroughToRetry.TryDequeue(out commandToDrop)) {}
 
 			ICommandIntent intentToDrop;
 			while(_priorityCommands.TryDequeue(out intentToDrop)) {}
@@ -175,8 +175,8 @@ namespace CalveVan {
 			ICommandIntent intentToDrop;
 			while(_priorityCommands.TryDequeue(out intentToDrop)) {}
 			_childControllersOnDevice.Clear ();
-			IExecutableCommand EXEC2;
-			while(passThroughToRetry.TryDequeue(out EXEC2)) {}
+			IExecutableCommand commandToDrop;
+			while(passThroughToRetry.TryDequeue(out commandToDrop)) {}
 
 			lastSyncTimeInMS = 0;
 			lastPollPositionTimeInMS = 0;
@@ -427,7 +427,7 @@ namespace CalveVan {
 				if (_deregisterEffectorIntentInProgress.IsTxComplete && _deregisterEffectorIntentInProgress.IsRxComplete) {
 					_deregisterEffectorIntentInProgress = null;
 				} else {
-					return _deregisterEffectorIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now); ;
+					return _deregisterEffectorIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now);
 				}
 			}
 
@@ -447,7 +447,7 @@ namespace CalveVan {
 				//initialize the next deregister command and return command
 				_effectorsOnDevice.Remove (toRemove);
 				_deregisterEffectorIntentInProgress = toRemove.GetDeregisterCommandIntent ();
-				return _deregisterEffectorIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now); ;
+				return _deregisterEffectorIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now);
 			}
 
 
@@ -457,7 +457,7 @@ namespace CalveVan {
 				if (_registerEffectorIntentInProgress.IsTxComplete && _registerEffectorIntentInProgress.IsRxComplete) {
 					_registerEffectorIntentInProgress = null;
 				} else {
-					return _registerEffectorIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now); ;
+					return _registerEffectorIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now);
 				}
 			}
 
@@ -476,7 +476,7 @@ namespace CalveVan {
 				//initialize the next register command and return command
 				_effectorsOnDevice.Add (toAdd);
 				_registerEffectorIntentInProgress = toAdd.GetRegisterCommandIntent ();
-				return _registerEffectorIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now); ;
+				return _registerEffectorIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now);
 			}
 
 
@@ -485,7 +485,7 @@ namespace CalveVan {
 				if (_deregisterPeerRelayControllerIntentInProgress.IsTxComplete && _deregisterPeerRelayControllerIntentInProgress.IsRxComplete) {
 					_deregisterPeerRelayControllerIntentInProgress = null;
 				} else {
-					return _deregisterPeerRelayControllerIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now); ;
+					return _deregisterPeerRelayControllerIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now);
 				}
 			}
 
@@ -509,8 +509,8 @@ namespace CalveVan {
 				if (relayID == null) {
 					toRemoveAsPeer = null;
 				} else {
-					_deregisterPeerRelayControllerIntentInProgress = new CommandIntent_DeregisterRelayController( relayID.GetValueOrDefault() );
-					return _deregisterPeerRelayControllerIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now); ;
+					_deregisterPeerRelayControllerIntentInProgress = new CommandIntent_DeregisterRelayController( relayID.Value );
+					return _deregisterPeerRelayControllerIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now);
 				}
 			}
 
@@ -520,7 +520,7 @@ namespace CalveVan {
 				if (_registerPeerRelayControllerIntentInProgress.IsTxComplete && _registerPeerRelayControllerIntentInProgress.IsRxComplete) {
 					_registerPeerRelayControllerIntentInProgress = null;
 				} else {
-					return _registerPeerRelayControllerIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now); ;
+					return _registerPeerRelayControllerIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now);
 				}
 			}
 
@@ -543,7 +543,7 @@ namespace CalveVan {
 				byte[] mac = _configuration.relayPeerMac( toAddRelayPeer );
 				if (mac != null) {
 					_registerPeerRelayControllerIntentInProgress = new CommandIntent_RegisterRelayController (this, toAddRelayPeer, mac);
-					return _registerPeerRelayControllerIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now); ;
+					return _registerPeerRelayControllerIntentInProgress.GetNextExecutableCommand (_loopCommsType, _commandConfiguration, now);
 				} else {
 					Utils.Log ("ERR: Unable to get peer mac to register");
 				}
@@ -785,7 +785,7 @@ namespace CalveVan {
 		public SerialController GetChildControllerForIdentifier( int ident ) {
 			foreach (SerialController c in _peerControllers) {
 				int? id = c.GetRelayIDAsPeer ();
-				if (id.HasValue && id.GetValueOrDefault() == ident) {
+				if (id.HasValue && id.Value == ident) {
 					return c;
 				}
 			}
