@@ -414,33 +414,33 @@ namespace CalveVan {
         return;
       }
 
-      string v = response as string;
+      string responseText = response as string;
       if (response is string) {
 
         // if we are not connected to a relay device we could be passed up a peer message by accident.
         // in that case handle the actual inner content of the message.
-        if (_loopConfig.serialCommunicationType == SerialCommunicationType.Relay && v.StartsWith(RELAY_PASSUP)) {
+        if (_loopConfig.serialCommunicationType == SerialCommunicationType.Relay && responseText.StartsWith(RELAY_PASSUP)) {
           string[] parts = (response as string).Split(',');
           if (parts.Length >= 3) {
             // Example: "uR,3,err,x" becomes "err,x". The first two fields (the prefix and an
             // identifier) are removed, and the remaining commas are kept.
-            v = string.Join(",", parts.Skip(2));
+            responseText = string.Join(",", parts.Skip(2));
           }
         }
 
-        if (v.StartsWith(REQUEST)) {
+        if (responseText.StartsWith(REQUEST)) {
           Utils.Log("REQUEST: Recieved incoming request: " + response + " from driver: " + _controller.Name);
 
-          callbacks.OnIncomingRequest(_controller, v);
+          callbacks.OnIncomingRequest(_controller, responseText);
           return;
         }
-        else if (v.StartsWith(ERROR)) {
+        else if (responseText.StartsWith(ERROR)) {
           SerialDeviceException e = new SerialDeviceException(response as string);
           Utils.Log("ERR: Recieved serial error " + e + " with msg: " + response);
           callbacks.OnError(_controller, e, false);
           return;
         }
-        else if (v.StartsWith(BOOT_MESSAGE)) {
+        else if (responseText.StartsWith(BOOT_MESSAGE)) {
           // A BOOT after the handshake means the device reset while in use. Before the handshake,
           // it is the expected startup banner: the handshake's retries are reset, and the message
           // then continues on to the pending-command handling below.
@@ -460,7 +460,7 @@ namespace CalveVan {
             }
           }
         }
-        else if (v.StartsWith(LOST_PEER)) {
+        else if (responseText.StartsWith(LOST_PEER)) {
           Utils.Log("LOST PEER: Recieved notification of lost peer: " + response);
           callbacks.OnLostPeer(_controller, response as string);
           return;
@@ -478,14 +478,14 @@ namespace CalveVan {
           Utils.Log("ERR: Unable to pass through UR relay command to peer, too few params: " + parts.Length);
           return;
         }
-        if (int.TryParse(parts[1], out int intParam)) {
-          SerialController child = _controller.GetChildControllerForIdentifier(intParam);
+        if (int.TryParse(parts[1], out int peerID)) {
+          SerialController child = _controller.GetChildControllerForIdentifier(peerID);
           if (child != null) {
             child.HandleResponseFromRelay(response as string);
             return;
           }
           else {
-            Utils.Log("ERR: Unable to pass through UR relay command to peer, cannot find child for ID " + intParam);
+            Utils.Log("ERR: Unable to pass through UR relay command to peer, cannot find child for ID " + peerID);
             return;
           }
         }
@@ -502,13 +502,13 @@ namespace CalveVan {
 
         // Hash-fail and timeout replies, unwrapped on a relay link, only mark the pending command
         // for resend. The retry limit is checked in Transmit.
-        if (response is string && v.StartsWith(HASH_FAILED)) {
+        if (response is string && responseText.StartsWith(HASH_FAILED)) {
           Utils.Log("Recieved hash failed");
           // mark bad tx
           _pendingExecutableCommand.txSuccess = false;
           return;
         }
-        else if (response is string && v.StartsWith(TIME_OUT)) {
+        else if (response is string && responseText.StartsWith(TIME_OUT)) {
           Utils.Log("Recieved time out");
           // mark bad tx
           _pendingExecutableCommand.txSuccess = false;
