@@ -34,9 +34,9 @@ public class SerialCallbacksHandler : ISerialControllerCallbacks {
     /// are) also run in the same call.
     /// </summary>
     public void Update() {
-        Action time;
-        while (serialTimeEvents.TryDequeue(out time)) {
-            time();
+        Action serialEvent;
+        while (serialTimeEvents.TryDequeue(out serialEvent)) {
+            serialEvent();
         }
     }
 
@@ -299,8 +299,7 @@ public class SerialCallbacksHandler : ISerialControllerCallbacks {
             // filled in later on the main loop.
             GenericModalData modalData = new GenericModalData("Hardware driver error", "");
 
-            Exception error2 = capture.SourceException;
-            if (error2 is HandshakeTimeoutException) {
+            if (error is HandshakeTimeoutException) {
                 Utils.Log("handshake timeout on controller with name: " + SerialCommsManager.Instance.GetMetaDataForController(controller).Name);
                 serialTimeEvents.Enqueue(() => {
 
@@ -320,7 +319,7 @@ public class SerialCallbacksHandler : ISerialControllerCallbacks {
                     }
                 });
             }
-            else if(error2 is SerialDeviceException serialError) {
+            else if(error is SerialDeviceException serialError) {
                 serialTimeEvents.Enqueue(() => {
 
                     Utils.Log("Device serial exception on controller with name: " + SerialCommsManager.Instance.GetMetaDataForController(controller).Name);
@@ -388,7 +387,7 @@ public class SerialCallbacksHandler : ISerialControllerCallbacks {
                     }
                 });
             }
-            else if (error2 is CommandUndeliverableException) {
+            else if (error is CommandUndeliverableException) {
                 Utils.Log("Command Undeliverable exception on controller with name: " + SerialCommsManager.Instance.GetMetaDataForController(controller).Name);
                 serialTimeEvents.Enqueue(() => {
                     SerialCommsManager.Instance.GetMetaDataForController(controller).errorString = capture.SourceException.Message;
@@ -399,7 +398,7 @@ public class SerialCallbacksHandler : ISerialControllerCallbacks {
                     EventsManager.Instance.SendEvent(new UIEvent_ShowGenericModal(modalData));
                 });
             }
-            else if (error2 is ThreadInterruptedException) {
+            else if (error is ThreadInterruptedException) {
                 Utils.Log("Thread interrupt exception on controller with name: " + SerialCommsManager.Instance.GetMetaDataForController(controller).Name);
                 serialTimeEvents.Enqueue(() => {
                     SerialCommsManager.Instance.StopController(controller);
