@@ -5,11 +5,10 @@ namespace CalveVan {
   internal class SystemTimeProvider : ISerialTime
   {
     /// <summary>
-    /// Ticks divided by 10000 gives milliseconds. Because it is based on wall-clock time, clock
-    /// changes shift the result.
+    /// Because it is based on wall-clock time, clock changes shift the result.
     /// </summary>
-    private Int64 _baseline = DateTime.Now.Ticks / 10000L;
-    public Int64 Now => DateTime.Now.Ticks / 10000L - _baseline;
+    private Int64 _baseline = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+    public Int64 Now => DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - _baseline;
   }
 
   internal class FakeTimeProvider : ISerialTime
