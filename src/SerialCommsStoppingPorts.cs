@@ -11,7 +11,7 @@ public class SerialCommsStoppingPorts
     #region Filter out stopping ports
     public List<StoppingPortInProgress> stoppingPortInProgresses = new List<StoppingPortInProgress>();
     
-    public void AddStoppingPort(CalveVan.SerialController controller)
+    public void AddStoppingPort(SerialController controller)
     {
         // These two checks keep at most one entry per controller and one per port name. A repeated
         // request is logged and dropped.
@@ -29,8 +29,7 @@ public class SerialCommsStoppingPorts
 
         UnityEngine.Debug.LogWarning("Adding a stopping controller " + controller.Name + 
             " with port " + controller.Port);
-        SerialCommsStoppingPorts.StoppingPortInProgress newPort = 
-            new SerialCommsStoppingPorts.StoppingPortInProgress();
+        StoppingPortInProgress newPort = new StoppingPortInProgress();
         newPort.controller = controller;
         newPort.portName = controller.Port;
         // The start time is in SerialTime.Now units. TimeOutStoppingControllers compares elapsed
@@ -40,7 +39,7 @@ public class SerialCommsStoppingPorts
     }
 
 
-    public void ClearStoppingPort(CalveVan.SerialController controller, string portName)
+    public void ClearStoppingPort(SerialController controller, string portName)
     {        
         if (!ControllerIsStopping(controller))
         {
@@ -48,7 +47,7 @@ public class SerialCommsStoppingPorts
             return;
         }
 
-        SerialCommsStoppingPorts.StoppingPortInProgress port = null;
+        StoppingPortInProgress port = null;
 
         for (int i = 0; i < stoppingPortInProgresses.Count; i++)
         {
@@ -80,7 +79,7 @@ public class SerialCommsStoppingPorts
         List<StoppingPortInProgress> stoppingPortInProgressesToRemove = new List<StoppingPortInProgress>();
         for (int i = 0; i < stoppingPortInProgresses.Count; i++)
         {
-            SerialCommsStoppingPorts.StoppingPortInProgress port = stoppingPortInProgresses[i];
+            StoppingPortInProgress port = stoppingPortInProgresses[i];
             // An entry leaves as soon as its port reports closed, or once 3000 units have passed
             // since it was added. For example, an entry started at 10000 is kept while still open
             // at 12999 and removed at 13000.
@@ -96,7 +95,7 @@ public class SerialCommsStoppingPorts
             }
         }
 
-        foreach (SerialCommsStoppingPorts.StoppingPortInProgress port in stoppingPortInProgressesToRemove)
+        foreach (StoppingPortInProgress port in stoppingPortInProgressesToRemove)
         {
             stoppingPortInProgresses.Remove(port);
         }
@@ -105,7 +104,7 @@ public class SerialCommsStoppingPorts
     
     #region Filtering out old controllers
     //a stopping controller is one that is still open while we wait for the stopped timeout
-    public bool ControllerIsStopping(CalveVan.SerialController serialController)
+    public bool ControllerIsStopping(SerialController serialController)
     {
         return GetAllStoppingPortControllers().Contains(serialController);
     }
@@ -119,17 +118,17 @@ public class SerialCommsStoppingPorts
     public List<string> GetAllStoppingPortStrings()
     {
         List<string> stoppingPorts = new List<string>();
-        foreach (SerialCommsStoppingPorts.StoppingPortInProgress port in stoppingPortInProgresses)
+        foreach (StoppingPortInProgress port in stoppingPortInProgresses)
         {
             stoppingPorts.Add(port.portName);
         }
         return stoppingPorts;
     }
 
-    public List<CalveVan.SerialController> GetAllStoppingPortControllers()
+    public List<SerialController> GetAllStoppingPortControllers()
     {
-        List<CalveVan.SerialController> stoppingPorts = new List<CalveVan.SerialController>();
-        foreach (SerialCommsStoppingPorts.StoppingPortInProgress port in stoppingPortInProgresses)
+        List<SerialController> stoppingPorts = new List<SerialController>();
+        foreach (StoppingPortInProgress port in stoppingPortInProgresses)
         {
             stoppingPorts.Add(port.controller);
         }
@@ -140,7 +139,7 @@ public class SerialCommsStoppingPorts
     #region Classes
     public class StoppingPortInProgress
     {
-        public CalveVan.SerialController controller;
+        public SerialController controller;
         public string portName;
         public long stoppingStartTime;
     }
