@@ -140,9 +140,9 @@ public class CommandIntent_RequestHandshake : AbstractBaseCommandIntent
         {
             // "CUSTOM" followed by a number is checked against the API version. For example
             // "CUSTOM3" passes only when apiVersion is 3, and a suffix that is not a number fails.
-            string cv = versionResponse.Remove(0, CUSTOM_KEY.Length);
-            int ownCustomVersion = 0;
-            if (!int.TryParse(cv, out ownCustomVersion) || ownCustomVersion != apiVersion)
+            string customVersionText = versionResponse.Remove(0, CUSTOM_KEY.Length);
+            int customVersion = 0;
+            if (!int.TryParse(customVersionText, out customVersion) || customVersion != apiVersion)
             {
                 Utils.Log("Handshake Bad API Version");
                 callbacks.OnHandshakeWrongVersion(controller, versionResponse);

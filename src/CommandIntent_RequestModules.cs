@@ -341,9 +341,9 @@ public class CommandIntent_RequestModules :  AbstractBaseCommandIntent
             return;
         }
 
-        int charCount = hexInput.Length / 2;
-        byte[] uIDBytes = new byte[charCount];
-        for(int i = 0; i < charCount; i ++)
+        int byteCount = hexInput.Length / 2;
+        byte[] uIDBytes = new byte[byteCount];
+        for(int i = 0; i < byteCount; i ++)
         {
             uIDBytes[i] = Convert.ToByte(hexInput.Substring(i * 2, 2), 16);
         }

@@ -259,12 +259,12 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder
 				// Passing the deleted controller as the one to ignore stops an effector from being
 				// handed back to it, since it is still registered with the coordinator at this
 				// point.
-				SerialController resignedController = GetDefaultControllerForHardwareEffector(effector, false, controller);
-				if(resignedController == null)
+				SerialController reassignedController = GetDefaultControllerForHardwareEffector(effector, false, controller);
+				if(reassignedController == null)
 				{
 					Debug.LogError("Deleting controller created an orphan effector.");
 				}
-				effector.RegisterWithSerialController(resignedController);
+				effector.RegisterWithSerialController(reassignedController);
 			}
 
 		}
