@@ -127,7 +127,7 @@ public class BotAnimationClipCurveCache
 			// A clip with no keyframes leaves the progress at 0 so it never divides by zero.
 			if (numKeyframes > 0)
 			{
-				preCacheProgress = (float)keyframeProgress / (float)numKeyframes;
+				preCacheProgress = (float)keyframeProgress / numKeyframes;
 				// The progress is capped because the callbacks can outnumber GetKeyframeCount.
 				if (preCacheProgress > 1f)
 				{

@@ -264,7 +264,7 @@ public class SerialUIDSearchHelper
                 foundSearching.uid = modules.uID;
             }
 
-            if (modules.namedBoard != System.String.Empty)
+            if (modules.namedBoard != string.Empty)
             {
                 foundSearching.namedBoard = modules.namedBoard;
             }
@@ -273,8 +273,7 @@ public class SerialUIDSearchHelper
 
     public void HandleSearchControllerError(SerialController controller)
     {
-        FakeSearchController foundSearching = null;
-        foundSearching = GetSearchControllerForController(controller);
+        FakeSearchController foundSearching = GetSearchControllerForController(controller);
 
         if (foundSearching != null)
         {
