@@ -81,10 +81,10 @@ public class SerialControllerCommunicationSwitcherUtil
 						metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.switchControllerToUSBSerialOnConfigSwitchComplete = true;
 						metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.switchMetadataToUSBSerialOnReboot = true;
 					}
-					CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
+					CommandIntent_SetConfiguration relayConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
 					// The USB relay state takes the board out of relay mode.
-					commandIntent_SetConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_USB, null);
-					controller.AddPriorityCommand(commandIntent_SetConfiguration);
+					relayConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_USB, null);
+					controller.AddPriorityCommand(relayConfiguration);
 					EventsManager.Instance.SendEvent(new UIEvent_DriverConnectionTypeChanged(controller));
 					Dispose(didSwitch: true);
 				}
@@ -98,9 +98,9 @@ public class SerialControllerCommunicationSwitcherUtil
 			else if (metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata?.switchControllerToUSBSerialOnReboot == true)
 			{
 				// This pass does not call Dispose, so onComplete is not raised.
-				CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
-				commandIntent_SetConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_USB, null);
-				controller.AddPriorityCommand(commandIntent_SetConfiguration);
+				CommandIntent_SetConfiguration relayConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
+				relayConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_USB, null);
+				controller.AddPriorityCommand(relayConfiguration);
 				metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.switchControllerToUSBSerialOnReboot = false;
 			}
 			else
@@ -134,9 +134,9 @@ public class SerialControllerCommunicationSwitcherUtil
 		}
 		else if (relayType == SharedCalveVanAPIMetaData.RelayType.Peer || relayType == SharedCalveVanAPIMetaData.RelayType.Disabled)
 		{
-			CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
-			commandIntent_SetConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_BRIDGE, null);
-			controller.AddPriorityCommand(commandIntent_SetConfiguration);
+			CommandIntent_SetConfiguration relayConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
+			relayConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_BRIDGE, null);
+			controller.AddPriorityCommand(relayConfiguration);
 			// The relay command is queued first. The type then becomes Serial, because a bridge is
 			// reached over its USB link.
 			if (metaDataForController.communicationType != SerialCommunicationType.Serial)
@@ -189,12 +189,12 @@ public class SerialControllerCommunicationSwitcherUtil
 			metaDataForController.SetCommunicationType(SerialCommunicationType.Relay, false, new List<IHardwareEffector>());
 			EventsManager.Instance.SendEvent(new UIEvent_DriverConnectionTypeChanged(controller));
 		}
-		CommandIntent_RequestMACAddress commandIntent_RequestMACAddress = new CommandIntent_RequestMACAddress(controller);
-		controller.AddPriorityCommand(commandIntent_RequestMACAddress);
+		CommandIntent_RequestMACAddress requestMACAddress = new CommandIntent_RequestMACAddress(controller);
+		controller.AddPriorityCommand(requestMACAddress);
 		byte[] lastRecievedMACAddress = SerialCommsManager.Instance.GetMetaDataForController(bridgeController).communicationTypeMetaData.sharedSerialAPIMetadata.lastRecievedMACAddress;
-		CommandIntent_SetConfiguration commandIntent_SetConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
-		commandIntent_SetConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_PEER, lastRecievedMACAddress);
-		controller.AddPriorityCommand(commandIntent_SetConfiguration);
+		CommandIntent_SetConfiguration relayConfiguration = new CommandIntent_SetConfiguration(CommandIntent_SetConfiguration.ConfigurationType.Relay, controller);
+		relayConfiguration.SetRelayStateTokens(CommandIntent_RequestModules.RELAY_PEER, lastRecievedMACAddress);
+		controller.AddPriorityCommand(relayConfiguration);
 		(metaDataForController.communicationTypeMetaData as SerialCommunicationType_RelayPeer_MetaData).associatedBridgeControllerMetadata = SerialCommsManager.Instance.GetMetaDataForController(bridgeController);
 		metaDataForController.communicationTypeMetaData.sharedSerialAPIMetadata.peerWaitingOnBridgeToTransition = false;
 		Dispose(didSwitch: true);
