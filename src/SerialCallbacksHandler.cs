@@ -164,7 +164,7 @@ public class SerialCallbacksHandler : ISerialControllerCallbacks {
                         // The cast below relies on SetCommunicationType(Relay) having replaced
                         // communicationTypeMetaData with relay peer metadata.
                         metaData.SetCommunicationType(SerialCommunicationType.Relay, false, new List<IHardwareEffector>());
-                        ((metaData.communicationTypeMetaData as SerialCommunicationType_RelayPeer_MetaData)).associatedBridgeControllerMetadata = SerialCommsManager.Instance.GetMetaDataForController(foundController);
+                        (metaData.communicationTypeMetaData as SerialCommunicationType_RelayPeer_MetaData).associatedBridgeControllerMetadata = SerialCommsManager.Instance.GetMetaDataForController(foundController);
                         // Stopped and marked Resetting so it reconnects under the new relay peer
                         // configuration.
                         SerialCommsManager.Instance.StopController(source);
