@@ -98,7 +98,14 @@ namespace CalveVan {
       incoming.Clear();
     }
 
+    /// <summary>
+    /// Disposing the stream first drops writes that timed out on a vanished device; Close alone
+    /// would wait on them for ever.
+    /// </summary>
     public void ClosePort() {
+      if (port.IsOpen) {
+        port.BaseStream.Dispose();
+      }
       port.Close();
     }
   }

@@ -262,6 +262,28 @@ public class ConnectionRulesTests
 		Assert.True(studio.RunUntil(() => !driver.IsLive));
 	}
 
+	private class RecordingLogger : ILogger
+	{
+		public readonly List<string> lines = new List<string>();
+		public void log(string msg, long timeMs) { lock (lines) lines.Add(msg); }
+	}
+
+	[Fact]
+	public void ADriverWhoseWriteFailedOnAVanishedPortStillStops()
+	{
+		TestBoard board = TestBoard.OnPty();
+		using TestStudio studio = new TestStudio();
+		SerialController driver = SelectDriver(studio, board.port);
+		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.Connected));
+		Assert.True(studio.RunUntil(() => board.Received("tSYN").Count > 0));
+		RecordingLogger logger = new RecordingLogger();
+		Utils.Logger = logger;
+
+		board.Dispose();
+		studio.comms.StopAllMovement();
+		Assert.True(studio.RunUntil(() => { lock (logger.lines) return logger.lines.Any(l => l.StartsWith("Stop controller completed")); }, 5));
+	}
+
 	[Fact]
 	public void EachPortStrategyReportsWhyItCannotChooseAPort()
 	{
