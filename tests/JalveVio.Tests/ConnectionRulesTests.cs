@@ -248,28 +248,20 @@ public class ConnectionRulesTests
 		Assert.True(studio.RunUntil(() => !driver.IsLive));
 	}
 
-	[Fact]
-	public void VanishedPortStopsTheDriverWithNoPort()
-	{
-		TestBoard board = TestBoard.OnPty();
-		using TestStudio studio = new TestStudio();
-		SerialController driver = SelectDriver(studio, board.port);
-		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.Connected));
-		Assert.True(studio.RunUntil(() => board.Received("tSYN").Count > 0));
-
-		board.Dispose();
-		Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.NoPort));
-		Assert.True(studio.RunUntil(() => !driver.IsLive));
-	}
-
 	private class RecordingLogger : ILogger
 	{
 		public readonly List<string> lines = new List<string>();
 		public void log(string msg, long timeMs) { lock (lines) lines.Add(msg); }
 	}
 
-	[Fact]
-	public void ADriverWhoseWriteFailedOnAVanishedPortStillStops()
+	/// <summary>
+	/// An idle driver is stopped with NoPort once the port is gone from the list; one whose write
+	/// failed on the vanished port stops itself. Either way its loop thread ends and reports it.
+	/// </summary>
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void VanishedPortStopsTheDriver(bool writesAfterUnplug)
 	{
 		TestBoard board = TestBoard.OnPty();
 		using TestStudio studio = new TestStudio();
@@ -280,7 +272,10 @@ public class ConnectionRulesTests
 		Utils.Logger = logger;
 
 		board.Dispose();
-		studio.comms.StopAllMovement();
+		if (writesAfterUnplug)
+			studio.comms.StopAllMovement();
+		else
+			Assert.True(studio.WaitForStatus(driver, SerialControllerStatus.NoPort));
 		Assert.True(studio.RunUntil(() => { lock (logger.lines) return logger.lines.Any(l => l.StartsWith("Stop controller completed")); }, 5));
 	}
 
